@@ -40,6 +40,14 @@ namespace Configurator.Features {
         }
         private static readonly object _lock = new object();
 
+        public override bool Add(ref DeviceFeature item) {
+            throw new NotSupportedException();
+        }
+
+        public override bool Delete(DeviceFeature item) {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Reads come straight from the device, and this type is not tied to any stored profile.
         /// </summary>

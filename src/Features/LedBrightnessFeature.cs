@@ -47,6 +47,14 @@ namespace Configurator.Features {
             return false;
         }
 
+        public override bool Add(ref LedBrightness item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Delete(LedBrightness item) {
+            throw new System.NotSupportedException();
+        }
+
         public override bool Get(ref LedBrightness item) {
             return DataGet(ref item);
         }

@@ -25,6 +25,14 @@ namespace Configurator.Features {
             return new LedPowerSettings { Device = device, Profile = profile };
         }
 
+        public override bool Add(ref LedPowerSettings item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Delete(LedPowerSettings item) {
+            throw new System.NotSupportedException();
+        }
+
         public override bool Get(ref LedPowerSettings item) {
             return DataGet(ref item);
         }

@@ -29,6 +29,18 @@ namespace Configurator.Features {
             return false;
         }
 
+        public override bool Add(ref LedPowerState item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Delete(LedPowerState item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Get(ref LedPowerState item) {
+            throw new System.NotSupportedException();
+        }
+
         public override bool Set(LedPowerState item) {
             return DeviceSet(item);
         }

@@ -32,6 +32,18 @@ namespace Configurator.Features {
             return false;
         }
 
+        public override bool Add(ref MappingState item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Delete(MappingState item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Get(ref MappingState item) {
+            throw new System.NotSupportedException();
+        }
+
         public override bool Set(MappingState item) {
             return DeviceSet(item);
         }

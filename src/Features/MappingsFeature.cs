@@ -142,6 +142,14 @@ namespace Configurator.Features {
             return false;
         }
 
+        public override bool Add(ref Mappings item) {
+            throw new System.NotSupportedException();
+        }
+
+        public override bool Delete(Mappings item) {
+            throw new System.NotSupportedException();
+        }
+
         public override bool Get(ref Mappings item) {
             return DataGet(ref item);
         }

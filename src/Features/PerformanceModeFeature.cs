@@ -86,6 +86,16 @@ namespace Configurator.Features
             set { _wattageFeature = value; }
         }
 
+        public override bool Add(ref PerformanceMode item)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Delete(PerformanceMode item)
+        {
+            throw new NotSupportedException();
+        }
+
         /// <summary>
         /// Reads from stored data, never from the device; use DeviceGetExt for the device value.
         /// </summary>

@@ -170,6 +170,16 @@ namespace Configurator.Features
             }
         }
 
+        public override bool Add(ref PowerPerformanceMode item)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool Delete(PowerPerformanceMode item)
+        {
+            throw new NotSupportedException();
+        }
+
         public override bool Get(ref PowerPerformanceMode item)
         {
             return DataGet(ref item);
