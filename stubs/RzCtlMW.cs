@@ -53,6 +53,9 @@ namespace RzCtlMW
         };
         private Dictionary<string, object> _params;
 
+        /// <summary>Where the host shows each parameter written to a device; nothing when unset.</summary>
+        public static Action<string> Trace { get; set; }
+
         public RzCtl_ManagedWrapper(ushort vid, ushort pid, ulong handle, string path)
         {
             VID = vid;
@@ -93,6 +96,7 @@ namespace RzCtlMW
                     return false;
                 }
                 _params[Key(name, value)] = value;
+                Trace?.Invoke($"Device 0x{PID:X4}/{Handle} <- {name}: {Newtonsoft.Json.JsonConvert.SerializeObject(value)}");
                 return true;
             }
         }
