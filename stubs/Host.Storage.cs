@@ -126,7 +126,11 @@ namespace Common.Internal
                 }
                 var copy = Copy(item);
                 copy.Device = copy.Device ?? profile?.Device;
-                typeof(T).GetProperty("Profile")?.SetValue(copy, profile);
+                var property = typeof(T).GetProperty("Profile");
+                if (property != null && ((Profile)property.GetValue(copy))?.Id != profile.Id)
+                {
+                    property.SetValue(copy, profile);
+                }
                 _records[key] = JsonConvert.SerializeObject(copy);
                 return true;
             }

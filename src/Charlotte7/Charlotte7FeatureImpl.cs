@@ -1064,8 +1064,8 @@ namespace Configurator.Charlotte7
         }
 
         /// <summary>
-        /// A non-zero handle that matches a connected device ends the handler here. Only a zero or
-        /// unknown handle goes on to refresh the mappings of the instance-product device.
+        /// A non-zero handle must belong to a connected device, otherwise the event is ignored. The
+        /// mappings of the instance-product device are then refreshed.
         /// </summary>
         private void _checker_MappingsUpdated(Int64 handle)
         {
@@ -1073,7 +1073,7 @@ namespace Configurator.Charlotte7
             if (handle != 0)
             {
                 device = Configurator.Devices.FirstOrDefault(d => d.Handle == handle);
-                if (device != null)
+                if (device == null)
                 {
                     return;
                 }
