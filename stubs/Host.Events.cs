@@ -53,11 +53,6 @@ namespace Common.IxtelinCentral.Accounts
             LoginComplete?.Invoke(new LoginAccountsEventArgs { UserName = userName });
         }
 
-        public void LogOut()
-        {
-            UserName = null;
-        }
-
         public void LoadUserSettings(UserSettingsChangedEnum reason)
         {
             OnPostLoadUserSettings?.Invoke(reason);
