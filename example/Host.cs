@@ -16,6 +16,8 @@ using Contract.DefaultMappingsLib;
 using Contract.DeviceFeatureLib;
 using Contract.Feature.Mode;
 using Contract.GamingModeLib;
+using Contract.LedBrightnessLib;
+using Contract.LedPowerSettingsLib;
 using Contract.LedPowerStateLib;
 using Contract.System.FunctionSwitchLib;
 using Contract.System.LightingLib;
@@ -51,6 +53,8 @@ namespace Example
             Data<PowerPerformanceMode>();
             Data<PerformanceMode>();
             Data<Wattage>();
+            Data<LedBrightness>();
+            Data<LedPowerSettings>();
             Many<DataMappingsResolver>(typeof(IDataMappingsResolver));
             Many<DataProfileResolver>(typeof(IDataProfileResolver));
             DeviceWrites<FeatureMode>();
@@ -58,7 +62,8 @@ namespace Example
             DeviceWrites<GamingMode>();
             DeviceWrites<SystemLighting>();
             DeviceWrites<PerformanceMode>();
-            Many<GenericDeviceResolver>(typeof(IDeviceFeatureResolver<DeviceFeature>));
+            DeviceWrites<LedBrightness>();
+            Many<GenericDeviceResolver>(typeof(IDeviceFeatureResolver<DeviceFeature>), typeof(ICallbackResolver<DeviceFeature>), typeof(IGenericCallbackResolver<DeviceFeature>));
             Many<DeviceMappingsResolver>(typeof(IDeviceMappingsResolver), typeof(IDeviceMappingsFunctionLock));
             Many<SFPowerResolver>(typeof(ISFPowerResolver));
             Many<SFDeviceResolver>(typeof(ISFDeviceResolver));

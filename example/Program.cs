@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,7 +31,9 @@ namespace Example
     /// </summary>
     public static class Program
     {
+        private static readonly JsonSerializer _strict = JsonSerializer.Create(new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
         private static Host _host;
+        private static Library _library;
 
         public static int Main(string[] args)
         {
@@ -83,6 +86,10 @@ namespace Example
             {
                 Call(word[0], json == null ? new JArray() : JArray.Parse(json));
             }
+            else if (parts[0] == "lib")
+            {
+                Lib(word[0], json == null ? new JArray() : JArray.Parse(json));
+            }
             else if (parts[0] == "event")
             {
                 Event(word[0], json == null ? new JObject() : JObject.Parse(json));
@@ -126,6 +133,7 @@ namespace Example
                 throw new InvalidOperationException("a device is connected already");
             }
             var device = _host.Connect((long?)values["Handle"] ?? 1, (string)values["SKU_ID"] ?? "", (uint?)values["Edition_ID"] ?? 0);
+            _library = null;
             Console.WriteLine("connected " + device);
         }
 
@@ -168,17 +176,107 @@ namespace Example
         /// <summary>One of the system-feature calls; the device argument is the connected device.</summary>
         private static void Call(string name, JArray args)
         {
-            var method = typeof(Charlotte7FeatureImpl).GetInterfaces().Where(i => i.Name.StartsWith("ISF"))
-                .SelectMany(i => i.GetMethods()).FirstOrDefault(m => m.Name == name);
-            if (method == null)
+            var methods = typeof(Charlotte7FeatureImpl).GetInterfaces().Where(i => i.Name.StartsWith("ISF"))
+                .SelectMany(i => i.GetMethods()).Where(m => m.Name == name).Take(1);
+            Invoke(_host.Impl, name, methods, args);
+        }
+
+        /// <summary>
+        /// A public method of the shared feature library, on the class joined for the connected
+        /// device: Class.Method, or Class.Method&lt;Type&gt; for a generic one. The class is named by
+        /// its type or by the Library property that holds it.
+        /// </summary>
+        private static void Lib(string name, JArray args)
+        {
+            var names = name.Split(new[] { '.' }, 2);
+            var property = typeof(Library).GetProperties().FirstOrDefault(p => p.Name == names[0] || p.PropertyType.Name == names[0]);
+            if (property == null || names.Length < 2)
             {
-                throw new ArgumentException("unknown method " + name);
+                throw new ArgumentException("unknown class " + names[0]);
             }
-            var given = args.GetEnumerator();
-            var values = method.GetParameters().Select(p => p.ParameterType == typeof(Device) ? _host.Device
-                : given.MoveNext() ? given.Current.ToObject(p.ParameterType) : throw new ArgumentException("missing argument " + p.Name)).ToArray();
-            var result = method.Invoke(_host.Impl, values);
-            Console.WriteLine("returned " + JsonConvert.SerializeObject(result));
+            var method = names[1].Split('<', '>');
+            var generic = method.Length > 1 ? typeof(RzCtl_ManagedWrapper).Assembly.GetTypes().FirstOrDefault(t => t.Name == method[1]) : null;
+            var methods = property.PropertyType.GetMethods().Where(m => m.Name == method[0] && m.IsGenericMethodDefinition == (generic != null))
+                .Select(m => generic != null ? m.MakeGenericMethod(generic) : m);
+            _library = _library ?? new Library(_host, _host.Device);
+            Invoke(property.GetValue(_library), name, methods, args);
+        }
+
+        /// <summary>
+        /// Calls the first of the methods whose parameters the arguments fill, and prints the return
+        /// value and each ref argument after the call.
+        /// </summary>
+        private static void Invoke(object target, string name, IEnumerable<MethodInfo> methods, JArray args)
+        {
+            Exception unfilled = null;
+            foreach (var method in methods)
+            {
+                object[] values;
+                try
+                {
+                    var given = args.Children().GetEnumerator();
+                    values = method.GetParameters().Select(p => Argument(method, p, given)).ToArray();
+                    if (given.MoveNext())
+                    {
+                        throw new ArgumentException("too many arguments for " + name);
+                    }
+                }
+                catch (Exception e) when (e is ArgumentException || e is JsonException)
+                {
+                    unfilled = unfilled ?? e;
+                    continue;
+                }
+                var result = method.Invoke(target, values);
+                Console.WriteLine(method.ReturnType == typeof(void) ? "done" : "returned " + JsonConvert.SerializeObject(result));
+                foreach (var parameter in method.GetParameters().Where(p => p.ParameterType.IsByRef))
+                {
+                    Console.WriteLine(parameter.Name + " = " + MemoryStore.Describe(values[parameter.Position]));
+                }
+                return;
+            }
+            throw unfilled ?? new ArgumentException("unknown method " + name);
+        }
+
+        /// <summary>
+        /// What the host hands in: the connected device or devices, the active profile, its
+        /// callbacks, a callback that prints what it receives; else the next JSON value. A feature
+        /// record that names no device is the connected device's.
+        /// </summary>
+        private static object Argument(MethodInfo method, ParameterInfo parameter, IEnumerator<JToken> given)
+        {
+            var type = parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
+            if (type == typeof(Device))
+            {
+                return _host.Device;
+            }
+            if (type == typeof(IEnumerable<Device>))
+            {
+                return _host.Configurator.Devices.ToList();
+            }
+            if (type == typeof(ISFFanForcedAutoCallback))
+            {
+                return _host.Get<HostCallbacks>();
+            }
+            if (type == typeof(Profile))
+            {
+                var profile = new Profile { Device = _host.Device };
+                return _host.Impl.Get(ref profile) ? profile : null;
+            }
+            if (type == typeof(Action<byte, string>))
+            {
+                return (Action<byte, string>)((code, data) => Console.WriteLine($"{method.Name} callback <- {code}: {data}"));
+            }
+            if (!given.MoveNext())
+            {
+                throw new ArgumentException("missing argument " + parameter.Name);
+            }
+            var value = given.Current.ToObject(type, _strict);
+            var feature = value as IFeature;
+            if (feature != null && feature.Device == null)
+            {
+                feature.Device = _host.Device;
+            }
+            return value;
         }
 
         private static void Event(string name, JObject args)
@@ -196,14 +294,23 @@ namespace Example
                 case "DisplayState": power.RaiseDisplayState(args["Status"].ToObject<DisplayStatus>()); break;
                 case "DisplayChanged": callbacks.RaiseDisplayChanged((uint?)args["Setting"] ?? 0, (uint?)args["Width"] ?? 0, (uint?)args["Height"] ?? 0); break;
                 case "BrightnessKey": callbacks.RaiseBrightnessChange((long?)args["Handle"] ?? device.Handle, (int)args["Delta"]); break;
-                case "AdapterPower": callbacks.RaiseAdapterPowerChanged(device, (int?)args["IsLowPower"] ?? 0, (uint)args["CurrentWattage"], (uint?)args["RecommendedWattage"] ?? (uint)args["CurrentWattage"]); break;
+                case "AdapterPower": AdapterPower(device, (int?)args["IsLowPower"] ?? 0, (uint)args["CurrentWattage"], (uint?)args["RecommendedWattage"] ?? (uint)args["CurrentWattage"]); break;
                 case "FanForcedAuto": callbacks.RaiseFanForcedAutoChanged(device, (bool?)args["Forced"] ?? true); break;
                 case "Login": _host.Get<Accounts>().LogIn((string)args["UserName"] ?? "user"); break;
                 case "UserSettingsLoaded": _host.Get<Accounts>().LoadUserSettings(args["Reason"].ToObject<UserSettingsChangedEnum>()); break;
                 case "MappingsUpdated": _host.Get<MappingsChecker>().RaiseMappingsUpdated((long?)args["Handle"] ?? 0); break;
+                case "DeviceNotify": _host.Get<GenericDeviceResolver>().Notify(device, (byte)args["Code"], (string)args["Data"]); break;
                 case "DeviceRemoved": Console.WriteLine(_host.Get<HostDeviceDetection>().Remove(device) ? "removed " + device : "no such device"); break;
                 default: throw new ArgumentException("unknown event " + name);
             }
+        }
+
+        /// <summary>The firmware's adapter report: the device's adapter level, then the event.</summary>
+        private static void AdapterPower(Device device, int isLowPower, uint current, uint recommended)
+        {
+            var level = new mcAdapterLevel { isLowPower = isLowPower, currentWattage = current, recommendedWattage = recommended };
+            RzCtl_ManagedWrapper.FirmwareSet((ushort)device.Vendor_ID, (ushort)device.Product_ID, (ulong)device.Handle, "DeviceConfig_AdapterLevel", level);
+            _host.Get<HostCallbacks>().RaiseAdapterPowerChanged(device, isLowPower, current, recommended);
         }
     }
 }

@@ -13,6 +13,7 @@ using Contract.LedBrightnessLib;
 using Contract.LedPowerSettingsLib;
 using Contract.System.PerformanceModeLib;
 using Contract.System.WattageLib;
+using Example;
 using Microsoft.Win32;
 using RzCtlMW;
 using SystemFeaturesLib.Common;

@@ -7,18 +7,14 @@ using Common.Configurator;
 using Common.Internal;
 using Common.IxtelinCentral.Accounts;
 using Configurator.Charlotte7;
-using Configurator.Features;
 using Contract.Common;
 using Contract.DefaultMappingsLib;
 using Contract.Feature.Mode;
 using Contract.MappingsLib;
-using Contract.System.LightingLib;
 using Contract.System.PerformanceModeLib;
-using Contract.System.WattageLib;
 using Example;
 using RzCtlMW;
 using SystemFeaturesLib.Callback;
-using SystemFeaturesLib.Common;
 using Xunit;
 
 // The OS power line and the driver's device table are process-wide, as on a real machine.
@@ -141,41 +137,5 @@ namespace Charlotte7.Tests
             }
             return true;
         }
-    }
-
-    /// <summary>The shared feature library's classes, built and joined as Charlotte7FeatureImpl builds them.</summary>
-    public sealed class Library
-    {
-        public Library(Host host, Device device)
-        {
-            var c = host.Container;
-            var instance = host.Get<Charlotte7DeviceInstance>();
-            var logger = host.Get<ITextLogger>();
-            var features = host.Get<IFeatureManager>();
-            Lighting = new SystemLightingFeature(instance, logger, c.GetAllInstances<IDeviceFeatureResolver<SystemLighting>>(), c.GetAllInstances<IDataFeatureResolver<SystemLighting>>(), c.GetAllInstances<ISFPowerResolver>(), c.GetAllInstances<ISFDeviceResolver>());
-            Wattage = new WattageFeature(instance, logger, c.GetAllInstances<IDataFeatureResolver<Wattage>>());
-            LedSettings = new SystemLedPowerSettingsFeature(instance, logger, c.GetAllInstances<IDataFeatureResolver<SystemLedPowerSettings>>(), Lighting);
-            PowerPerformance = new PowerPerformanceModeFeature(instance, logger, c.GetAllInstances<IDataFeatureResolver<PowerPerformanceMode>>(), host.Get<ISFPowerPerformanceModeResolver>(), features);
-            Performance = new PerformanceModeFeature(instance, logger, c.GetAllInstances<IDeviceFeatureResolver<PerformanceMode>>(), c.GetAllInstances<IDataFeatureResolver<PerformanceMode>>(), c.GetAllInstances<ISFPerformanceResolver>(), features);
-            Adapter = new AdapterPowerFeature(logger, host.Get<ISFAdapterPowerCallback>());
-            Power = new SFPowerFeature(instance, logger, c.GetAllInstances<ISFPowerResolver>(), Lighting, Performance, LedSettings, features, Adapter);
-            FanControl = new SFPerformanceFeature(instance, logger, c.GetAllInstances<ISFPerformanceResolver>(), Performance);
-            Performance.SetWattageFeature = Wattage;
-            PowerPerformance.SetWattageFeature = Wattage;
-            Power.SetWattageFeature = Wattage;
-            PowerPerformance.SetPerformanceMode = Performance;
-            Power.SetPowerPerformance = PowerPerformance;
-            PowerPerformance.SetAdapterPowerFeature = Adapter;
-            Assert.True(Wattage.Init(device) && Performance.Init(device) && Adapter.Init(device) && FanControl.Init(device));
-        }
-
-        public SystemLightingFeature Lighting { get; }
-        public WattageFeature Wattage { get; }
-        public SystemLedPowerSettingsFeature LedSettings { get; }
-        public PowerPerformanceModeFeature PowerPerformance { get; }
-        public PerformanceModeFeature Performance { get; }
-        public AdapterPowerFeature Adapter { get; }
-        public SFPowerFeature Power { get; }
-        public SFPerformanceFeature FanControl { get; }
     }
 }
