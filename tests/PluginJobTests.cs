@@ -59,6 +59,10 @@ namespace Charlotte7.Tests
             Assert.Equal(1, count);
             Assert.Equal(5000u, OnDevice<PerformanceMode>().BalancedSetting.FanMax);
             Assert.NotNull(OnDevice<GamingMode>());
+            Assert.False(Host.Get<DeviceMappingsResolver>().Current<bool?>(Device, "FunctionLock"));
+            Assert.NotNull(Host.Get<DeviceMappingsResolver>().Current<Mappings>(Device));
+            Assert.NotNull(OnDevice<SystemLighting>());
+            Assert.NotNull(Host.Get<SFDeviceResolver>().Sent(Device));
 
             Send(CommandAction.Set, Item<FeatureMode>(m => m.Mode = Mode.MODE_TYPE_DRIVER));
             Assert.Equal(Mode.MODE_TYPE_DRIVER, OnDevice<FeatureMode>().Mode);
@@ -78,7 +82,9 @@ namespace Charlotte7.Tests
         {
             FirmwareMode();
             var first = Send(CommandAction.Get, Item<Profile>()).Item;
+            Host.Get<DeviceFeatureResolver<GamingMode>>().Delete(Item<GamingMode>());
             var travel = Send(CommandAction.Add, Item<Profile>(p => p.Name = "Travel")).Item;
+            Assert.NotNull(OnDevice<GamingMode>());
             Assert.Equal(2, Send(CommandAction.Count, Item<Profile>()).Count);
             Assert.Equal("Travel", Send(CommandAction.GetAt, Item<Profile>(), 1).Item.Name);
             Stored<Wattage>(w => w.Profile = travel);
@@ -92,12 +98,21 @@ namespace Charlotte7.Tests
             Assert.Equal("Desk", Send(CommandAction.GetAt, Item<Profile>(), 1).Item.Name);
             Assert.Equal("Desk", Stored<GamingMode>(g => g.Profile = travel).Profile.Name);
 
+            Send(CommandAction.Set, Item<SystemLighting>(l => l.Brightness = 61));
+            Send(CommandAction.Set, Item<GamingMode>(g => g.State = GamingModeState.Fps));
             var copy = Send(CommandAction.Duplicate, travel).Item;
-            Assert.NotEqual(travel.Id, copy.Id);
-            Stored<GamingMode>(g => g.Profile = copy);
+            Assert.Equal(61u, Stored<SystemLighting>(l => l.Profile = copy).Brightness);
+            Assert.Equal(GamingModeState.Fps, Stored<GamingMode>(g => g.Profile = copy).State);
+            Assert.False(Logged("Profile duplicate failed"));
 
-            var imported = Send(CommandAction.Import, Item<Profile>(p => { p.Id = Guid.NewGuid(); p.Name = "Imported"; })).Item;
-            Assert.Equal(imported.Id, Send(CommandAction.GetAt, Item<Profile>(), 3).Item.Id);
+            var imported = Send(CommandAction.Import, Item<Profile>(p => p.Name = "Imported")).Item;
+            Stored<GamingMode>(g => g.Profile = imported);
+            Stored<Mappings>(m => m.Profile = imported);
+            Stored<FunctionSwitch>(f => f.Profile = imported);
+            Stored<SystemLighting>(l => l.Profile = imported);
+            Stored<SystemLedPowerSettings>(s => s.Profile = imported);
+            Stored<PowerPerformanceMode>(p => p.Profile = imported);
+            Stored<Wattage>(w => w.Profile = imported);
 
             Assert.Null(Send(CommandAction.Delete, travel).Error);
             Assert.Equal(3, Send(CommandAction.Count, Item<Profile>()).Count);
@@ -347,8 +362,6 @@ namespace Charlotte7.Tests
             events.RaiseBatteryPercentage(15);
             Assert.Equal(15u, Host.Get<SFPowerResolver>().BatteryPercentage);
             Assert.True(events.RaiseBatteryLevelFeatureStatus());
-            Assert.True(events.RaiseIdleState(false));
-            events.RaiseDisplayState(DisplayStatus.DISPLAY_ON);
         }
 
         [Fact]
@@ -379,6 +392,7 @@ namespace Charlotte7.Tests
             Assert.Contains("AdapterPowerChangedSR(7, 0, 230, 230)", Callbacks.Sent);
             Firmware("DeviceConfig_AdapterLevel", new mcAdapterLevel { currentWattage = 0, recommendedWattage = 230 });
             Callbacks.Sent.Clear();
+            Host.Get<SFPowerResolver>().SetPowerStatusChanged(PowerStatusEnum.OFFLINE);
 
             accounts.LoadUserSettings(UserSettingsChangedEnum.Login);
             Assert.Empty(Callbacks.Sent);

@@ -244,8 +244,8 @@ namespace Configurator.Features
         }
 
         /// <summary>
-        /// Copies the stored feature into the target profile and saves it. Always returns false,
-        /// even when the save succeeds.
+        /// Copies the stored feature into the target profile and saves it. Returns the save's
+        /// result, or false when the stored feature cannot be read.
         /// </summary>
         public bool ProfileDuplicate(Contract.Common.Profile temp, ref Contract.Common.Profile item)
         {
@@ -259,7 +259,7 @@ namespace Configurator.Features
             if(DataGet(ref device))
             {
                 SetProfile(ref device, item);
-                DataSet(device);
+                return DataSet(device);
             }
             return false;
         }
