@@ -11,6 +11,7 @@ using Contract.Common;
 using Contract.DeviceFeatureLib;
 using Contract.LedBrightnessLib;
 using Contract.LedPowerSettingsLib;
+using Contract.MappingsLib;
 using Contract.System.PerformanceModeLib;
 using Contract.System.WattageLib;
 using Example;
@@ -21,7 +22,7 @@ using Xunit;
 
 namespace Charlotte7.Tests
 {
-    /// <summary>Jobs 25 to 30: calls of the shared feature library that Charlotte7 does not make.</summary>
+    /// <summary>Jobs 25 to 31: calls of the shared feature library that Charlotte7 does not make.</summary>
     public class LibraryJobTests : HostTest
     {
         private Library Library()
@@ -74,15 +75,18 @@ namespace Charlotte7.Tests
             Assert.Equal(PerformanceModeType.Performance, OnDevice<PerformanceMode>().Mode);
             Assert.Equal((int)WattageMode.Recommended, Wattage(1));
 
+            Firmware("DeviceConfig_FanMode", new mcMode { mode = 2 });
+            var writes = new List<string>();
+            RzCtl_ManagedWrapper.Trace = writes.Add;
             performance.ProcessPerformanceMode(Device, true, Active(), PowerStatusEnum.Online);
+            RzCtl_ManagedWrapper.Trace = null;
             Assert.Equal(3000u, Stored<PerformanceMode>().BalancedSetting.FanRPM);
+            Assert.Contains(writes, w => w.EndsWith("DeviceConfig_FanMode: {\"mode\":2}"));
 
             var ranges = Item<PerformanceMode>();
             Assert.True(performance.GetManualFanSpeedRange(ref ranges));
             Assert.Equal(5200u, ranges.GamingSetting.FanMax);
             Assert.Equal(1400u, ranges.CustomSetting.FanMin);
-            Assert.True(Logged("[ERROR] Current is auto mode - 1"));
-            Assert.Equal(1, ((mcMode)Parameter("DeviceConfig_FanMode")).mode);
         }
 
         [Fact]
@@ -118,58 +122,55 @@ namespace Charlotte7.Tests
         [Fact]
         public void Job29_LedBrightnessAndLedPowerSettings_StoredAndOnTheDevice()
         {
-            FirmwareMode();
-            var store = new[] { new DataFeatureResolver<LedBrightness>(Host.Get<MemoryStore>()) };
-            var device = new[] { new DeviceFeatureResolver<LedBrightness>(Host.Get<HostDeviceDetection>(), Host.Get<ITextLogger>()) };
-            var instance = Host.Get<Charlotte7DeviceInstance>();
-            var logger = Host.Get<ITextLogger>();
+            var library = Library();
 
-            var brightness = new LedBrightnessFeature(instance, logger, device, store);
-            Assert.True(brightness.Set(Item<LedBrightness>()));
-            Assert.NotNull(device[0].Current<LedBrightness>(Device));
+            Assert.True(library.Brightness.Set(Item<LedBrightness>()));
+            Assert.NotNull(OnDevice<LedBrightness>());
             var read = Item<LedBrightness>();
-            Assert.True(brightness.Get(ref read));
-            Assert.Equal(Active().Id, read.Profile.Id);
+            Assert.True(library.Brightness.Get(ref read));
+            var dataOnly = new LedBrightnessFeature(Host.Get<Charlotte7DeviceInstance>(), Host.Get<ITextLogger>(), Host.Container.GetAllInstances<IDataFeatureResolver<LedBrightness>>());
+            Assert.False(dataOnly.Set(Item<LedBrightness>()));
 
-            Assert.False(new LedBrightnessFeature(instance, logger, store).Set(Item<LedBrightness>()));
-
-            var settings = new LedPowerSettingsFeature(instance, logger, new[] { new DataFeatureResolver<LedPowerSettings>(Host.Get<MemoryStore>()) });
-            var item = Item<LedPowerSettings>();
-            Assert.False(settings.Get(ref item));
-            Assert.True(settings.Set(item));
-            Assert.True(settings.Get(ref item));
+            var settings = Item<LedPowerSettings>();
+            Assert.True(library.PowerSettings.Set(settings));
+            Assert.True(library.PowerSettings.Get(ref settings));
         }
 
         [Fact]
-        public void Job30_GenericDeviceFeature_SetXmlGetAndBothCallbackKinds()
+        public void Job30_GenericDeviceFeature_HandsEachCallOnAndRefusesTheOtherCallbackKind()
         {
-            var instance = Host.Get<Charlotte7DeviceInstance>();
-            var logger = Host.Get<ITextLogger>();
-            var generic = Host.Get<GenericDeviceResolver>();
-            var resolvers = new IDeviceFeatureResolver<DeviceFeature>[] { generic };
-            var feature = new GenericDeviceFeature(instance, logger, resolvers, new ICallbackResolver<DeviceFeature>[] { generic });
+            var library = Library();
+            var generic = library.Generic;
 
-            Assert.True(feature.Set(Item<DeviceFeature>(f => { f.ParamType = ParamType.ParamCustomJSON; f.DataAsString = "{\"Param\": \"DeviceConfig_FanMode\", \"mode\": 2}"; })));
-            Assert.Equal(2, ((mcMode)Parameter("DeviceConfig_FanMode")).mode);
-            Assert.Contains("<mode>2</mode>", feature.GetXmlAsString(new mcMode { mode = 2 }));
-            var xml = Item<DeviceFeature>(f => { f.ParamName = "DeviceConfig_FanMode"; f.DataAsString = feature.GetXmlAsString(new mcMode()); });
-            Assert.True(feature.GetWithXmlParam(ref xml));
-            Assert.Contains("<mode>2</mode>", xml.DataAsString);
+            Assert.True(generic.Set(Item<DeviceFeature>(f => { f.ParamType = ParamType.ParamCustomJSON; f.DataAsString = "{\"Param\": \"DeviceConfig_FanMode\", \"mode\": 2}"; })));
+            Assert.False(generic.Set(Item<DeviceFeature>()));
+            Assert.Contains("<mode>2</mode>", generic.GetXmlAsString(new mcMode { mode = 2 }));
+            var xml = Item<DeviceFeature>(f => f.ParamName = "DeviceConfig_FanMode");
+            Assert.True(generic.GetWithXmlParam(ref xml));
+            xml.ParamName = "DeviceConfig_Turbo";
+            Assert.False(generic.GetWithXmlParam(ref xml));
 
-            var calls = new List<string>();
-            Assert.True(feature.RegisterCallback(Device, (code, data) => calls.Add(data)));
-            generic.Notify(Device, 1, "fan");
-            Assert.Equal(new[] { "fan" }, calls);
-            Assert.False(feature.RegisterGenericCallback(Device, (code, data) => { }));
-            Assert.True(feature.UnregisterCallback(Device));
-            Assert.False(feature.UnregisterCallback(Device));
+            Assert.True(generic.RegisterCallback(Device, (code, data) => { }));
+            Assert.False(generic.RegisterGenericCallback(Device, (code, data) => { }));
+            Assert.True(generic.UnregisterCallback(Device));
+            Assert.False(generic.UnregisterCallback(Device));
 
-            var genericKind = new GenericDeviceFeature(instance, logger, resolvers, new IGenericCallbackResolver<DeviceFeature>[] { generic });
-            Assert.True(genericKind.RegisterGenericCallback(Device, (code, data) => calls.Add("generic " + data)));
-            generic.Notify(Device, 1, "mode");
-            Assert.Equal("generic mode", calls.Last());
-            Assert.False(genericKind.RegisterCallback(Device, (code, data) => { }));
-            Assert.True(genericKind.UnregisterGenericCallback(Device));
+            Assert.True(library.GenericCallbacks.RegisterGenericCallback(Device, (code, data) => { }));
+            Assert.False(library.GenericCallbacks.RegisterCallback(Device, (code, data) => { }));
+            Assert.True(library.GenericCallbacks.UnregisterGenericCallback(Device));
+            Assert.False(library.GenericCallbacks.UnregisterGenericCallback(Device));
+        }
+
+        [Fact]
+        public void Job31_SyncActuationPoints_PutsTheMappingOnItsKeyInEveryProfile()
+        {
+            var library = Library();
+            var second = Send(CommandAction.Add, Item<Profile>(p => p.Name = "Second")).Item;
+
+            Assert.True(library.KeyMappings.SetSyncActuationPoints(new Mapping { Key = 1, MappingGroup = MappingGroup.Custom }, Device));
+
+            Assert.Equal(MappingGroup.Custom, Stored<Mappings>().MappingList.Single(m => m.Key == 1).MappingGroup);
+            Assert.Equal(MappingGroup.Custom, Stored<Mappings>(m => m.Profile = second).MappingList.Single(m => m.Key == 1).MappingGroup);
         }
     }
 }

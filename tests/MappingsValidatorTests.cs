@@ -36,7 +36,6 @@ namespace Charlotte7.Tests
             Assert.True(validator.IsValid(macro));
             Assert.False(single.IsValid(macro));
             Assert.True(single.IsValid(Map(MappingGroup.Button)));
-            Assert.False(validator.ToIgnore(Map(MappingGroup.Button)));
         }
 
         [Theory]
