@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Common.Configurator;
-using Common.DeviceDetection;
 using Common.Internal;
 using Configurator.Charlotte7;
 using Configurator.Features;

@@ -1,11 +1,9 @@
-using System;
 using System.Linq;
 using System.Windows.Forms;
 using Common.Configurator;
 using Common.DeviceCallbacks;
 using Common.DeviceDetection;
 using Common.GameManager;
-using Common.Host;
 using Common.Internal;
 using Common.IxtelinCentral.Accounts;
 using Common.MappingsLib;

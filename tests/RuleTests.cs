@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Common.Configurator;
-using Common.DeviceDetection;
 using Common.GameManager;
 using Common.Host;
 using Common.Internal;
@@ -17,7 +15,6 @@ using Contract.LedPowerStateLib;
 using Contract.MappingsLib;
 using Contract.System.LightingLib;
 using Contract.System.PerformanceModeLib;
-using Contract.System.VGALib;
 using Contract.System.WattageLib;
 using Contract.UISettingsLib;
 using Example;
