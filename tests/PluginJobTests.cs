@@ -399,6 +399,12 @@ namespace Charlotte7.Tests
             accounts.LoadUserSettings(UserSettingsChangedEnum.CloudReload);
             Assert.Contains("AdapterPowerChangedSR(7, 0, 0, 230)", Callbacks.Sent);
             Assert.Equal(PowerStatusEnum.ONBATTERY, Host.Get<SFPowerResolver>().PowerStatus);
+
+            // With the laptop gone, a reload still sets the power status.
+            Host.Get<HostDeviceDetection>().Remove(Device);
+            Host.Get<SFPowerResolver>().SetPowerStatusChanged(PowerStatusEnum.PLUGGEDIN);
+            accounts.LoadUserSettings(UserSettingsChangedEnum.CloudReload);
+            Assert.Equal(PowerStatusEnum.ONBATTERY, Host.Get<SFPowerResolver>().PowerStatus);
         }
 
         [Fact]
@@ -412,6 +418,9 @@ namespace Charlotte7.Tests
 
             Assert.True(Logged("Disposing of the MW Wrapper instance"));
             Assert.NotNull(Send(CommandAction.Get, Item<VGA>()).Error);
+            Callbacks.Sent.Clear();
+            Callbacks.RaiseDisplayChanged(1, 1920, 1080);
+            Assert.Empty(Callbacks.Sent);
         }
     }
 }

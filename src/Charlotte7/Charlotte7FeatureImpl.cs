@@ -292,17 +292,17 @@ namespace Configurator.Charlotte7
 
         /// <summary>
         /// After user settings load, the adapter level is read again and sent to the UI for the
-        /// cloud, external and user reasons only. Power status is then taken from the cached
-        /// wattage for every reason.
+        /// cloud, external and user reasons only, while a matching device is connected. Power
+        /// status is then taken from the cached wattage for every reason.
         /// </summary>
         private void _accounts_PostLoadUserSettings(UserSettingsChangedEnum status)
         {
-            // device may be null if no connected device matches the instance product ID. It is
-            // only used inside the reload branch.
+            // device may be null if no connected device matches the instance product ID; the
+            // reload branch, the only one that uses it, is then skipped.
             var device = Configurator.Devices.FirstOrDefault(d => d.Product_ID == Configurator.DeviceInstance.Product_ID);
             _logger.Debug("_accounts_PostLoadUserSettings: Check recommended adapter power settings and pass to UI.");
-            if (status == UserSettingsChangedEnum.CloudReload || status == UserSettingsChangedEnum.External ||
-                status == UserSettingsChangedEnum.User)
+            if (device != null && (status == UserSettingsChangedEnum.CloudReload || status == UserSettingsChangedEnum.External ||
+                status == UserSettingsChangedEnum.User))
             {
                 _adapterPowerFeature.GetAdapterPowerLevel(device.Handle);
                 _adapterPowerFeature.SendAdapterPowerLevelEvent(device.Handle);
@@ -320,12 +320,16 @@ namespace Configurator.Charlotte7
         public BaseConfigurator Configurator { get; set; }
 
         /// <summary>
-        /// The display change is passed on for the device that matches the instance product ID.
-        /// device is null if none matches, and device.Handle would then throw.
+        /// The display change is passed on for the device that matches the instance product ID,
+        /// and skipped when none matches.
         /// </summary>
         private void _sfDisplayChangedCallback_DisplayChangedEvent(UInt32 setting, UInt32 width, UInt32 height)
         {
             var device = Configurator.Devices.FirstOrDefault(d => d.Product_ID == Configurator.DeviceInstance.Product_ID);
+            if (device == null)
+            {
+                return;
+            }
             _logger.Debug($"_sfDisplayChangedCallback_DisplayChangedEvent: Passing of the Display Setting to UI.");
             _sfDisplayChangedCallback?.DisplayChangedSR(device.Handle, setting, width, height);
         }
