@@ -54,6 +54,16 @@ namespace Charlotte7.Tests
             library.Power.UpdatePowerStatusLynette(PowerModes.StatusChange, new[] { Device });
             Assert.Equal(PowerStatusEnum.ONLINE, Host.Get<SFPowerResolver>().PowerStatus);
             Assert.Equal(PerformanceModeType.Gaming, OnDevice<PerformanceMode>().Mode);
+
+            // Built without an adapter power feature: battery, mains, and the firmware's mains report.
+            var noAdapter = new SFPowerFeature(Host.Get<Charlotte7DeviceInstance>(), Host.Get<ITextLogger>(), Host.Container.GetAllInstances<ISFPowerResolver>(), library.Lighting, library.Performance, library.LedSettings, Host.Get<IFeatureManager>(), null) { SetPowerPerformance = library.PowerPerformance };
+            noAdapter.UpdatePowerStatusFromFW(new[] { Device }, PowerLineStatus.Offline);
+            Assert.Equal(PerformanceModeType.LowPower, OnDevice<PerformanceMode>().Mode);
+            noAdapter.UpdatePowerStatus(PowerModes.StatusChange, new[] { Device });
+            Assert.Equal(PerformanceModeType.Gaming, OnDevice<PerformanceMode>().Mode);
+            noAdapter.UpdatePowerStatusFromFW(new[] { Device }, PowerLineStatus.Offline);
+            noAdapter.UpdatePowerStatusFromFW(new[] { Device }, PowerLineStatus.Online);
+            Assert.Equal(PerformanceModeType.Gaming, OnDevice<PerformanceMode>().Mode);
         }
 
         [Fact]
@@ -69,6 +79,12 @@ namespace Charlotte7.Tests
             Assert.True(Eventually(() => OnDevice<PerformanceMode>().Mode == PerformanceModeType.Productivity));
 
             Power(PowerLineStatus.Offline);
+            var gaming = Item<PerformanceMode>(p => p.Mode = PerformanceModeType.Gaming);
+            Assert.True(performance.SetWithDevicesBatteryStatus(gaming, new[] { Device }));
+            Assert.Equal(PerformanceModeType.Gaming, gaming.Mode);
+            Assert.Equal(PerformanceModeType.Gaming, Stored<PerformanceMode>().Mode);
+            Assert.Equal(PerformanceModeType.Balanced, OnDevice<PerformanceMode>().Mode);
+            Assert.Equal(1, OnDevice<PerformanceMode>().BalancedSetting.Auto);
             Assert.True(performance.SetWithDevicesBatteryStatus(Item<PerformanceMode>(p => p.Mode = PerformanceModeType.Performance), new[] { Device }));
             Assert.Equal(PerformanceModeType.Performance, OnDevice<PerformanceMode>().Mode);
             Assert.Equal((int)WattageMode.Recommended, Wattage(1));
@@ -96,6 +112,12 @@ namespace Charlotte7.Tests
             var stored = Stored<PowerPerformanceMode>();
             Assert.Equal(3200u, stored.PluggedInPerformanceMode.GamingSetting.FanRPM);
             Assert.Equal(3200u, stored.OnBatteryPerformanceMode.GamingSetting.FanRPM);
+
+            // Before SetPerformanceMode is assigned, neither call touches the stored fan ranges.
+            var unjoined = new PowerPerformanceModeFeature(Host.Get<Charlotte7DeviceInstance>(), Host.Get<ITextLogger>(), Host.Container.GetAllInstances<IDataFeatureResolver<PowerPerformanceMode>>(), Host.Get<ISFPowerPerformanceModeResolver>(), Host.Get<IFeatureManager>());
+            unjoined.SetPerformanceModeToProfile(Device, true, Active(), PowerStatusEnum.Power);
+            unjoined.ProcessPerformanceMode(Device, true, Active(), PowerStatusEnum.Power);
+            Assert.Equal(5200u, Stored<PowerPerformanceMode>().PluggedInPerformanceMode.GamingSetting.FanMax);
 
             library.Adapter.m_isLowWattage = 1;
             Assert.True(library.PowerPerformance.SetPluggedInPerformanceModeWithData(Device, new PerformanceMode { Mode = PerformanceModeType.Gaming }));

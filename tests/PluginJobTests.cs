@@ -257,6 +257,7 @@ namespace Charlotte7.Tests
             Power(PowerLineStatus.Offline);
             Assert.Null(Send(CommandAction.Set, Item<Wattage>(w => { w.OnBatteryCPUWattageMode = WattageMode.Auto; w.OnBatteryGPUWattageMode = WattageMode.Auto; })).Error);
             Assert.True(Eventually(() => Wattage(1) == (int)WattageMode.Auto && Wattage(2) == (int)WattageMode.Auto));
+            Assert.NotNull(Send(CommandAction.Set, Item<Wattage>(w => w.Profile = new Profile { Id = System.Guid.NewGuid() })).Error);
         }
 
         [Fact]

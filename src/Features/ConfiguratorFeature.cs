@@ -333,6 +333,7 @@ namespace Configurator.Features
                 if (!_rzCtlMW.Initialise())
                 {
                     _logger.Error($"Initialise failed for managed wrapper: {device}");
+                    _rzCtlMW.Dispose();
                     _rzCtlMW = null;
                     return false;
                 }

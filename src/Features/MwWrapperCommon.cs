@@ -35,7 +35,8 @@ namespace Configurator.Features
                 if (!_rzCtlMW.Initialise())
                 {
                     _logger.Error(string.Format("Initialise failed for managed wrapper: {0}", device));
-                    // Cleared so a later call can try again.
+                    // Released and cleared so a later call can try again.
+                    _rzCtlMW.Dispose();
                     _rzCtlMW = null;
                     return false;
                 }

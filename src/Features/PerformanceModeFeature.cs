@@ -169,7 +169,8 @@ namespace Configurator.Features
                     try
                     {
                         // On battery, Performance is kept and wattage is forced to Recommended;
-                        // any other mode is changed on the caller's item to Balanced with Auto on.
+                        // any other mode is sent to the device as Balanced with Auto on, and the
+                        // caller's mode is what is stored.
                         if (item.Mode == PerformanceModeType.Performance)
                         {
 
@@ -188,9 +189,9 @@ namespace Configurator.Features
                         }
                         else
                         {
-                            item.Mode = PerformanceModeType.Balanced;
-                            item.BalancedSetting.Auto = 1;
-                            success = DeviceSet(item);
+                            var balancedPerformanceMode = new PerformanceMode { Device = item.Device, Mode = PerformanceModeType.Balanced };
+                            balancedPerformanceMode.BalancedSetting.Auto = 1;
+                            success = DeviceSet(balancedPerformanceMode);
                         }
                     }
                     catch (Exception e)
@@ -211,9 +212,8 @@ namespace Configurator.Features
                     }
 
                     performanceMode.Mode = item.Mode;
-                    // The result reflects only the last device written, so earlier failures are
-                    // lost and an empty list leaves false.
-                    success = DataSet(performanceMode);
+                    // A failed device write or any failed data write makes the result false.
+                    success &= DataSet(performanceMode);
                     
 
                 }

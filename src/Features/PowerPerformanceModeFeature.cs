@@ -79,12 +79,13 @@ namespace Configurator.Features
                 if (_performanceModeFeature != null)
                 {
                     // The device write runs on a separate thread that is started and never joined,
-                    // so the value this method returns does not wait for it.
+                    // so the value this method returns does not wait for it; a device failure is
+                    // only logged.
                     var thread = new System.Threading.Thread(() =>
                    {
                        try
                        {
-                           result = _performanceModeFeature.DeviceSetExt(item.PluggedInPerformanceMode);
+                           _performanceModeFeature.DeviceSetExt(item.PluggedInPerformanceMode);
                        }
                        catch (Exception e)
                        {
@@ -93,9 +94,7 @@ namespace Configurator.Features
                    });
                     thread.Start();
                 }
-                // This assignment runs right after the thread starts, so the returned result is
-                // normally the save result. A late device result from the thread can still
-                // overwrite the local.
+                // The returned result is the save result.
                 result = DataSet(item);
             }
             else
@@ -120,7 +119,7 @@ namespace Configurator.Features
                                 {
                                     item.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
                                 }
-                                result = _performanceModeFeature.DeviceSetExt(item.OnBatteryPerformanceMode);
+                                _performanceModeFeature.DeviceSetExt(item.OnBatteryPerformanceMode);
                             }
                             catch (Exception e)
                             {
@@ -205,7 +204,7 @@ namespace Configurator.Features
         /// <summary>
         /// Same flow as DeviceSet, but on battery the Mode is merged into the stored record of
         /// every given device. The result is that of the last device read that worked. An empty
-        /// list leaves the result false unless the thread sets it.
+        /// list leaves the result false.
         /// </summary>
         public bool SetWithDevices(PowerPerformanceMode item, IEnumerable<Device> Devices)
         {
@@ -226,7 +225,7 @@ namespace Configurator.Features
                     {
                         try
                         {
-                            result = _performanceModeFeature.DeviceSetExt(item.PluggedInPerformanceMode);
+                            _performanceModeFeature.DeviceSetExt(item.PluggedInPerformanceMode);
                         }
                         catch (Exception e)
                         {
@@ -255,7 +254,7 @@ namespace Configurator.Features
                                 {
                                     item.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
                                 }
-                                result = _performanceModeFeature.DeviceSetExt(item.OnBatteryPerformanceMode);
+                                _performanceModeFeature.DeviceSetExt(item.OnBatteryPerformanceMode);
                             }
                             catch (Exception e)
                             {
@@ -477,11 +476,16 @@ namespace Configurator.Features
 
         /// <summary>
         /// Syncs the stored mains and battery settings with the firmware fan ranges, then applies
-        /// the set that matches systemPowerStatus. _performanceModeFeature is used without a null
-        /// check here.
+        /// the set that matches systemPowerStatus. Nothing is done before SetPerformanceMode is
+        /// assigned.
         /// </summary>
         public void SetPerformanceModeToProfile(Device device, bool isNewProfile, Profile profile, PowerStatusEnum systemPowerStatus)
         {
+            if (_performanceModeFeature == null)
+            {
+                _logger.Error("_performanceModeFeature is null.");
+                return;
+            }
             var itemInDBPPPM = new PowerPerformanceMode { Device = device, Profile = profile };
             // A failed read is ignored, and the defaults of the new instance are carried on.
             DataGet(ref itemInDBPPPM);
@@ -540,6 +544,11 @@ namespace Configurator.Features
         /// </summary>
         public void ProcessPerformanceMode(Device device, bool isNewProfile, Profile profile, PowerStatusEnum systemPowerStatus)
         {
+            if (_performanceModeFeature == null)
+            {
+                _logger.Error("_performanceModeFeature is null.");
+                return;
+            }
             var itemInDBPPPM = new PowerPerformanceMode { Device = device, Profile = profile };
             DataGet(ref itemInDBPPPM);
 

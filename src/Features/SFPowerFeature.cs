@@ -128,9 +128,12 @@ namespace Configurator.Features
             bool isEnabled = false;
             uint percentage = 0;
             uint batPercentage = 0;
-            // The return value is ignored. If no resolver was found, percentage stays 0, which
-            // satisfies every enabled threshold check below.
-            GetBatteryPercentageValue(ref percentage);
+            // Without a resolver the percentage is unknown, so low battery is not reported and the
+            // flag is left as it was.
+            if (!GetBatteryPercentageValue(ref percentage))
+            {
+                return false;
+            }
             PowerLineStatus pwstatus = SystemInformation.PowerStatus.PowerLineStatus;
             isEnabled = false;    // reset to no lighting
             // A linked setting takes priority over the power source. When IsLinked is true, the
@@ -318,7 +321,7 @@ namespace Configurator.Features
                                         // mode is not applied. Balanced is forced instead,
                                         // carrying the user's plugged-in balanced settings so they
                                         // are preserved rather than reset to auto.
-                                        if (_adapterPowerFeature.m_isLowWattage == 1)
+                                        if (_adapterPowerFeature != null && _adapterPowerFeature.m_isLowWattage == 1)
                                         {
                                             //Needs to update BALANCED mode when the low wattage adapter is plugged in
                                             PerformanceMode balItem = new PerformanceMode()
@@ -363,7 +366,7 @@ namespace Configurator.Features
 
                                         // The adapter event is sent after the mode and wattage
                                         // writes, whether or not they succeeded.
-                                        _adapterPowerFeature.SendAdapterPowerLevelEvent(device.Handle);
+                                        _adapterPowerFeature?.SendAdapterPowerLevelEvent(device.Handle);
                                     }
                                     else
                                     {
@@ -399,7 +402,7 @@ namespace Configurator.Features
                                         }
                                         // The on-battery event is sent after the battery mode
                                         // write, whether or not it succeeded.
-                                        _adapterPowerFeature.SendOnBatteryEvent(device.Handle);
+                                        _adapterPowerFeature?.SendOnBatteryEvent(device.Handle);
                                     }
                                 }
                                 else if (_featureManager.HasFeature(device, PerformanceMode._id))
@@ -605,7 +608,7 @@ namespace Configurator.Features
                                         }
                                         // The adapter event is sent after the mode write, whether
                                         // or not it succeeded.
-                                        _adapterPowerFeature.SendAdapterPowerLevelEvent(device.Handle);
+                                        _adapterPowerFeature?.SendAdapterPowerLevelEvent(device.Handle);
                                     }
                                     else
                                     {
@@ -731,7 +734,7 @@ namespace Configurator.Features
                                     // GetAdapterPowerLevel is not called on this path.
                                     // m_isLowWattage keeps whatever value the last query left, so
                                     // it may describe a previously connected adapter.
-                                    if (_adapterPowerFeature.m_isLowWattage == 1)
+                                    if (_adapterPowerFeature != null && _adapterPowerFeature.m_isLowWattage == 1)
                                     {
                                         //Needs to update BALANCED mode when the low wattage adapter is plugged in
                                         PerformanceMode balItem = new PerformanceMode()
@@ -771,7 +774,7 @@ namespace Configurator.Features
                                         }
                                     }
 
-                                    _adapterPowerFeature.SendAdapterPowerLevelEvent(device.Handle);
+                                    _adapterPowerFeature?.SendAdapterPowerLevelEvent(device.Handle);
                                 }
                                 else
                                 {
@@ -801,7 +804,7 @@ namespace Configurator.Features
                                             _logger.Error("PowerStatusUpdateEvent: Failed to set performance bal auto to device.");
                                         }
                                     }
-                                    _adapterPowerFeature.SendOnBatteryEvent(device.Handle);
+                                    _adapterPowerFeature?.SendOnBatteryEvent(device.Handle);
                                 }
                             }
                             else if (_featureManager.HasFeature(device, PerformanceMode._id))
@@ -939,13 +942,12 @@ namespace Configurator.Features
                                 // current even when no lighting is written.
                                 _systemLightingFeature.SetSystemLedPowerSettings(itemBatt);
                                 SetLowBatteryActive(device, itemBatt);
-                                // This return ends the whole method, not just this device. Devices
-                                // later in the sequence get neither the resolver update nor
-                                // lighting while idle or with the display off. The low-battery
+                                // While idle or with the display off, no lighting is written for
+                                // this device; later devices are still handled. The low-battery
                                 // flag above has already been updated by then.
                                 if (_isIdleState || _displayStatus == Common.Host.DisplayStatus.DISPLAY_OFF)
                                 {
-                                    return;
+                                    continue;
                                 }
                                 // The lighting is written after the low-battery flag is set, so
                                 // the lighting layer can see the current _isLowBatteryActive

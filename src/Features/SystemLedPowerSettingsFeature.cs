@@ -211,7 +211,8 @@ namespace Configurator.Features
 
             SystemLedPowerSettings sl = new SystemLedPowerSettings();
             sl.Device = device;
-            if (DataGet(ref sl))
+            bool isStored = DataGet(ref sl);
+            if (isStored)
             {
                 switch (mode)
                 {
@@ -226,10 +227,9 @@ namespace Configurator.Features
             {
                 SystemLighting sl2 = new SystemLighting();
                 sl2.Device = device;
-                if (_systemLightingFeature.Get(ref sl2))
+                // Without a stored record sl holds only the Device field, so nothing is pushed.
+                if (isStored && _systemLightingFeature.Get(ref sl2))
                 {
-                    // This passes the updated record even when DataGet failed. In that case sl
-                    // holds only the Device field.
                     _systemLightingFeature.SetSystemLedPowerSettings(sl);
                     retValue = _systemLightingFeature.DeviceSetExt(sl2);
                 }
@@ -251,7 +251,8 @@ namespace Configurator.Features
 
             SystemLedPowerSettings sl = new SystemLedPowerSettings();
             sl.Device = device;
-            if (DataGet(ref sl))
+            bool isStored = DataGet(ref sl);
+            if (isStored)
             {
                 switch (mode)
                 {
@@ -266,7 +267,7 @@ namespace Configurator.Features
             {
                 SystemLighting sl2 = new SystemLighting();
                 sl2.Device = device;
-                if (_systemLightingFeature.Get(ref sl2))
+                if (isStored && _systemLightingFeature.Get(ref sl2))
                 {
                     _systemLightingFeature.SetSystemLedPowerSettings(sl);
                     retValue = _systemLightingFeature.DeviceSetExt(sl2);

@@ -65,8 +65,8 @@ namespace Configurator.Features
 
             if (powerLineStatus == PowerLineStatus.Offline)
             {
-                // On battery the stored data is written first and its result is then discarded,
-                // because both battery branches return true regardless.
+                // On battery the stored data is written first; both battery branches return its
+                // result, or false when there is no data resolver.
                 if (_dataResolver != null)
                 {
                     res = DataSet(item);
@@ -77,13 +77,13 @@ namespace Configurator.Features
                 if (item.OnBatteryCPUWattageMode != WattageMode.None && item.OnBatteryGPUWattageMode != WattageMode.None)
                 {
                     _logger.Info(string.Format("Setting wattage for {0} as it found valid values for On battery CPU and GPU", item.Device.Product_ID));
-                    // The device write runs on a new thread, so the result assigned inside it is
-                    // never seen by the caller and exceptions are only logged.
+                    // The device write runs on a new thread, so its result is never seen by the
+                    // caller; failures and exceptions are only logged.
                     new Thread(() =>
                     {
                         try
                         {
-                            res = DeviceSetMwOnBattery(item);
+                            DeviceSetMwOnBattery(item);
                         }
                         catch (Exception e)
                         {
@@ -92,12 +92,12 @@ namespace Configurator.Features
                     }).Start();
 
                     _logger.Info(string.Format("Setting wattage for {0} as it supports on battery CPU and GPU wattage", item.Device.Product_ID));
-                    return true;
+                    return res;
                 }
                 else
                 {
                     _logger.Info(string.Format("Skip setting wattage for {0} as it's running on battery", item.Device.Product_ID));
-                    return true;
+                    return res;
                 }
             }
             else
@@ -108,7 +108,7 @@ namespace Configurator.Features
                 {
                     try
                     {
-                        res = DeviceSetMw(item);
+                        DeviceSetMw(item);
                     }
                     catch (Exception e)
                     {
