@@ -212,19 +212,19 @@ namespace Configurator.Features
         /// </summary>
         public bool ProfileRename(Contract.Common.Profile item)
         {
-            var device = GetNewInstanceWithProfile(item);
-            if(device == null)
+            var feature = GetNewInstanceWithProfile(item);
+            if(feature == null)
             {
                 _logger.Error("Feature inst is null");
                 return false;
             }
-            if(DataGet(ref device))
+            if(DataGet(ref feature))
             {
-                var profile = GetProfile(device);
+                var profile = GetProfile(feature);
                 if (profile != null)
                 {
                     profile.Name = item.Name;                    
-                    return DataSet(device);
+                    return DataSet(feature);
                 }
                 _logger.Error("Profile is null");
             }
@@ -233,52 +233,52 @@ namespace Configurator.Features
 
         public bool ProfileAdd(ref Contract.Common.Profile item)
         {
-            var device = GetNewInstanceWithProfile(item);
-            if (device == null)
+            var feature = GetNewInstanceWithProfile(item);
+            if (feature == null)
             {
                 _logger.Error("Feature inst is null");
                 return false;
             }
             
-            return DataAdd(ref device);
+            return DataAdd(ref feature);
         }
 
         /// <summary>
         /// Copies the stored feature into the target profile and saves it. Returns the save's
         /// result, or false when the stored feature cannot be read.
         /// </summary>
-        public bool ProfileDuplicate(Contract.Common.Profile temp, ref Contract.Common.Profile item)
+        public bool ProfileDuplicate(Contract.Common.Profile source, ref Contract.Common.Profile item)
         {
-            var device = GetNewInstanceWithProfile(temp);
-            if (device == null)
+            var feature = GetNewInstanceWithProfile(source);
+            if (feature == null)
             {
                 _logger.Error("Feature inst is null");
                 return false;
             }
 
-            if(DataGet(ref device))
+            if(DataGet(ref feature))
             {
-                SetProfile(ref device, item);
-                return DataSet(device);
+                SetProfile(ref feature, item);
+                return DataSet(feature);
             }
             return false;
         }
 
-        protected virtual void SetProfile(ref TFeature FeatureInst, Contract.Common.Profile profile)
+        protected virtual void SetProfile(ref TFeature feature, Contract.Common.Profile profile)
         {
             _logger.Info("SetProfile unsupported for feature: {0}", _name);
         }
 
         public bool ProfileImport(ref Contract.Common.Profile item)
         {
-            var device = GetNewInstanceWithProfile(item);
-            if (device == null)
+            var feature = GetNewInstanceWithProfile(item);
+            if (feature == null)
             {
                 _logger.Error("Feature inst is null");
                 return false;
             }
             
-            return DataAdd(ref device);
+            return DataAdd(ref feature);
         }
 
         /// <summary>
@@ -286,14 +286,14 @@ namespace Configurator.Features
         /// </summary>
         public virtual bool ProfileToDevice(Contract.Common.Device device, Contract.Common.Profile profile)
         {
-            var dev = GetNewInstanceWithDeviceAndProfile(device, profile);
-            if (dev == null)
+            var feature = GetNewInstanceWithDeviceAndProfile(device, profile);
+            if (feature == null)
             {
                 _logger.Error("{0} Instance is null", _name);
                 return false;
             }
                     
-            if(!DataGet(ref dev) || !DeviceSet(dev))
+            if(!DataGet(ref feature) || !DeviceSet(feature))
             {
                 _logger.Error("Failed to set {0}", _name);
                 return false;
@@ -301,7 +301,7 @@ namespace Configurator.Features
             return true;
         }
 
-        protected virtual Contract.Common.Profile GetProfile(TFeature FeatureInst)
+        protected virtual Contract.Common.Profile GetProfile(TFeature feature)
         {
             _logger.Info("GetProfile unsupported for feature: {0}", _name);
             return null;
@@ -354,7 +354,7 @@ namespace Configurator.Features
             {
                 return;
             }
-            else if (device.Product_ID == _rzCtlMW.PID && device.Handle == (long)(ulong)_rzCtlMW.Handle)
+            else if (device.Product_ID == _rzCtlMW.PID && device.Handle == (long)_rzCtlMW.Handle)
             {
                 _logger.Info($"Disposing of the MW Wrapper instance for: {device}");
                 _rzCtlMW.Dispose();
