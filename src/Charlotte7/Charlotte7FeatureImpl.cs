@@ -117,7 +117,7 @@ namespace Configurator.Charlotte7
             IEnumerable<ISFPowerResolver> sfPowerResolvers,
             IEnumerable<ISFDeviceResolver> sfDeviceResolvers,
             IEnumerable<ISFPerformanceResolver> sfPerformanceResolvers,
-            ISFPowerPerformanceModeResolver sfPowerPerformanceResolvers,
+            ISFPowerPerformanceModeResolver sfPowerPerformanceResolver,
             ISFFanForcedAutoCallback sfFanForcedAutoCallback,
             IDeviceDetection deviceManager,
             ISFPowerEvents sfPowerEvents,
@@ -156,7 +156,7 @@ namespace Configurator.Charlotte7
             _systemLedPowerSettingsFeature = new SystemLedPowerSettingsFeature(device, logger, systemLedPowerSettingsDataResolver, _systemLightingFeature);
             _functionSwitchFeature = new FunctionSwitchFeature(device, logger, functionSwitchDataResolvers, mappingFunctionLockDeviceResolvers);
             _powerPerformanceModeFeature = new PowerPerformanceModeFeature(device, logger, powerPerformanceModeDataResolvers,
-                sfPowerPerformanceResolvers, featureManager);
+                sfPowerPerformanceResolver, featureManager);
             // Performance mode is built before SFPower and SFPerformance, which take it as a
             // dependency.
             _performanceModeFeature = new PerformanceModeFeature(device, logger, performanceModeDeviceResolvers, performanceModeDataResolvers, sfPerformanceResolvers, featureManager);
@@ -635,20 +635,18 @@ namespace Configurator.Charlotte7
                 return false;
             }
 
-            bool result = false;
-            // result is a failure flag despite its name: true means at least one feature did not
-            // apply.
+            bool anyFailed = false;
             if (_gamingModeFeature?.ProfileToDevice(device, currentProfile) != true)
             {
-                result = true;
+                anyFailed = true;
             }
             if (_functionSwitchFeature?.ProfileToDevice(device, currentProfile) != true)
             {
-                result = true;
+                anyFailed = true;
             }
             if (_mappingsFeature?.ProfileToDevice(device, currentProfile) != true)
             {
-                result = true;
+                anyFailed = true;
             }
 
             // get default settings for each and pass to ProfileToDevice.
@@ -668,14 +666,14 @@ namespace Configurator.Charlotte7
             Tuple<bool, PowerStatusEnum> statusOut = _systemLightingFeature?.ProfileToDeviceSysLight(device, currentProfile, systemLedPowerSettingsData);
             if (!statusOut.Item1)
             {
-                result = true;
+                anyFailed = true;
             }
 
             // The performance mode comes last, so it can use the power status found by the
             // lighting step and whether this is a new profile.
             _powerPerformanceModeFeature.ProcessPerformanceMode(device, isNewProfile, currentProfile, statusOut.Item2);
 
-            if (result)
+            if (anyFailed)
             {
                 _logger.Error("Failed to set active profile to device for one or more features.");
             }
@@ -705,37 +703,37 @@ namespace Configurator.Charlotte7
         {
             if (item != null && _profileResolver != null)
             {
-                bool subResult = false;
+                bool anyFeatureFailed = false;
 
                 if (_gamingModeFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_mappingsFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_functionSwitchFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_systemLightingFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_powerPerformanceModeFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_systemLedPowerSettingsFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
                 if (_wattageFeature?.ProfileRename(item) != true)
                 {
-                    subResult = true;
+                    anyFeatureFailed = true;
                 }
-                if (subResult)
+                if (anyFeatureFailed)
                 {
                     _logger.Error($"Failed to rename profile for one or more features: {item}");
                 }
@@ -762,37 +760,37 @@ namespace Configurator.Charlotte7
             {
                 if (_profileResolver.Add(ref item))
                 {
-                    bool subResult = false;
+                    bool anyFeatureFailed = false;
 
                     if (_gamingModeFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_mappingsFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_functionSwitchFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLightingFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLedPowerSettingsFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_powerPerformanceModeFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_wattageFeature?.ProfileAdd(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
-                    if (subResult)
+                    if (anyFeatureFailed)
                     {
                         _logger.Error("Failed to add profile for 1 or more features");
                     }
@@ -889,37 +887,37 @@ namespace Configurator.Charlotte7
                 Profile old = item;
                 if (_profileResolver.Duplicate(ref item))
                 {
-                    bool subResult = false;
+                    bool anyFeatureFailed = false;
 
                     if (_gamingModeFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_mappingsFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_functionSwitchFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLightingFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLedPowerSettingsFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_powerPerformanceModeFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_wattageFeature?.ProfileDuplicate(old, ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
-                    if (subResult)
+                    if (anyFeatureFailed)
                     {
                         _logger.Error("Profile duplicate failed for one or more features.");
                     }
@@ -941,37 +939,37 @@ namespace Configurator.Charlotte7
             {
                 if (_profileResolver.Import(ref item))
                 {
-                    bool subResult = false;
+                    bool anyFeatureFailed = false;
 
                     if (_gamingModeFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_mappingsFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_functionSwitchFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLightingFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_systemLedPowerSettingsFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_powerPerformanceModeFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
                     if (_wattageFeature?.ProfileImport(ref item) != true)
                     {
-                        subResult = true;
+                        anyFeatureFailed = true;
                     }
-                    if (subResult)
+                    if (anyFeatureFailed)
                     {
                         _logger.Error("Profile import failed for one or more features.");
                     }
@@ -1149,12 +1147,11 @@ namespace Configurator.Charlotte7
         /// </summary>
         public bool Set(FunctionSwitch item)
         {
-            bool result = false;
-            result = _functionSwitchFeature != null ? _functionSwitchFeature.Set(item) : false;
+            bool result = _functionSwitchFeature != null ? _functionSwitchFeature.Set(item) : false;
 
             Mappings mappings = new Mappings() { Device = item.Device };
-            bool result2 = _mappingsFeature != null ? _mappingsFeature.Get(ref mappings) : false;
-            if (result2)
+            bool mappingsRead = _mappingsFeature != null ? _mappingsFeature.Get(ref mappings) : false;
+            if (mappingsRead)
             {
                 result &= _mappingsFeature.Set(mappings);
             }
