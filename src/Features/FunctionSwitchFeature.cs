@@ -26,9 +26,9 @@ namespace Configurator.Features
             }
         }
 
-        protected override Contract.Common.Profile GetProfile(FunctionSwitch FunctionSwitch)
+        protected override Contract.Common.Profile GetProfile(FunctionSwitch functionSwitch)
         {
-            return FunctionSwitch.Profile;
+            return functionSwitch.Profile;
         }
 
         protected override FunctionSwitch GetNewInstanceWithProfile(Contract.Common.Profile profile)

@@ -12,8 +12,8 @@ namespace Configurator.Features {
             : base(GamingMode._id, GamingMode._name, device, logger, deviceResolvers, dataResolvers) {
         }
 
-        protected override Profile GetProfile(GamingMode GamingMode) {
-            return GamingMode.Profile;
+        protected override Profile GetProfile(GamingMode gamingMode) {
+            return gamingMode.Profile;
         }
 
         protected override GamingMode GetNewInstanceWithProfile(Profile profile) {

@@ -29,8 +29,8 @@ namespace Configurator.Features {
                                            defaultMappingsDataResolvers.FirstOrDefault(resolver => resolver.Id == 0);
         }
 
-        protected override Profile GetProfile(Mappings Mappings) {
-            return Mappings.Profile;
+        protected override Profile GetProfile(Mappings mappings) {
+            return mappings.Profile;
         }
 
         protected override Mappings GetNewInstanceWithProfile(Profile profile) {

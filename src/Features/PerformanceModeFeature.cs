@@ -43,9 +43,9 @@ namespace Configurator.Features
             _featureManager = featureManager;            
         }
 
-        protected override Profile GetProfile(PerformanceMode PerformanceMode)
+        protected override Profile GetProfile(PerformanceMode performanceMode)
         {
-            return PerformanceMode.Profile;
+            return performanceMode.Profile;
         }
 
         protected override PerformanceMode GetNewInstanceWithProfile(Profile profile)

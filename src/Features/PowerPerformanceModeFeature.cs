@@ -36,9 +36,9 @@ namespace Configurator.Features
             _featureManager = featureManager;
         }
 
-        protected override Profile GetProfile(PowerPerformanceMode PowerPerformanceMode)
+        protected override Profile GetProfile(PowerPerformanceMode powerPerformanceMode)
         {
-            return PowerPerformanceMode.Profile;
+            return powerPerformanceMode.Profile;
         }
 
         protected override PowerPerformanceMode GetNewInstanceWithProfile(Profile profile)

@@ -23,9 +23,9 @@ namespace Configurator.Features
             _systemLightingFeature = systemLightingFeature;
         }
 
-        protected override Profile GetProfile(SystemLedPowerSettings SystemLedPowerSettings)
+        protected override Profile GetProfile(SystemLedPowerSettings systemLedPowerSettings)
         {
-            return SystemLedPowerSettings.Profile;
+            return systemLedPowerSettings.Profile;
         }
 
         protected override SystemLedPowerSettings GetNewInstanceWithProfile(Profile profile)

@@ -69,9 +69,9 @@ namespace Configurator.Features
             }
         }
 
-        protected override Profile GetProfile(SystemLighting SystemLighting)
+        protected override Profile GetProfile(SystemLighting systemLighting)
         {
-            return SystemLighting.Profile;
+            return systemLighting.Profile;
         }
 
         protected override SystemLighting GetNewInstanceWithProfile(Profile profile)

@@ -21,9 +21,9 @@ namespace Configurator.Features
         {
 
         }
-        protected override Profile GetProfile(Wattage Wattage)
+        protected override Profile GetProfile(Wattage wattage)
         {
-            return Wattage.Profile;
+            return wattage.Profile;
         }
 
         protected override Wattage GetNewInstanceWithProfile(Profile profile)
