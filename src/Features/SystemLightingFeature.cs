@@ -130,11 +130,11 @@ namespace Configurator.Features
             
         }
 
-        public bool SetSystemLedPowerSettings(SystemLedPowerSettings SysLed)
+        public bool SetSystemLedPowerSettings(SystemLedPowerSettings sysLed)
         {
             if(_deviceResolver != null && _sfDeviceResolver != null)
             {
-                if(!_sfDeviceResolver.SetSystemLedPowerSettings(SysLed))
+                if(!_sfDeviceResolver.SetSystemLedPowerSettings(sysLed))
                 {
                     _logger.Error($"Failed to Set SystemLedPowerSettings to _systemLightingResolver");
                     return false;
@@ -220,7 +220,7 @@ namespace Configurator.Features
         {
             // -1 is a sentinel for "not determined". The branch below always replaces it.
             PowerStatusEnum powerStatus = (PowerStatusEnum)(-1);
-            SystemLighting _activeSystemLighting = new SystemLighting() { Device = device, Profile = profile };
+            SystemLighting activeSystemLighting = new SystemLighting() { Device = device, Profile = profile };
             if (sysLed != null && !SetSystemLedPowerSettings(sysLed))
             {
                 _logger.Error($"SetActiveProfileToDevice: Failed to set system led power settings to device resolver.");
@@ -237,7 +237,7 @@ namespace Configurator.Features
                 return new Tuple<bool, PowerStatusEnum>(false, powerStatus);
             }
 
-            if (!Get(ref _activeSystemLighting) || !DeviceSetExt(_activeSystemLighting))
+            if (!Get(ref activeSystemLighting) || !DeviceSetExt(activeSystemLighting))
             {
                 _logger.Error($"Failed to Get active system lighting.");
             }
@@ -251,8 +251,8 @@ namespace Configurator.Features
         /// </summary>
         public void BrightnessChangeEvent(long handle, int delta, Contract.Common.Device device, Common.DeviceCallbacks.IBrightnessCallback callBack)
         {
-            var  _activeSystemLighting = new SystemLighting() { Device = device };
-            if (!Get(ref _activeSystemLighting))
+            var  activeSystemLighting = new SystemLighting() { Device = device };
+            if (!Get(ref activeSystemLighting))
             {
                 _logger.Error($"_brightnessCallback_BrightnessChangeEvent: Failed to get active system lighting.");
                 return;
@@ -262,12 +262,12 @@ namespace Configurator.Features
 
             // When linked, one brightness applies to every power source. Otherwise only the value
             // for the current power source changes.
-            if (_activeSystemLighting.IsLinked)
+            if (activeSystemLighting.IsLinked)
             {
                 // The result is clamped to 0..100, and reaching 0 or below also switches the
                 // lighting off. For example, 10 with a delta of -15 gives 0 and off, and 95 with a
                 // delta of +10 gives 100.
-                brightnessValue = (int)_activeSystemLighting.Brightness + delta;
+                brightnessValue = (int)activeSystemLighting.Brightness + delta;
                 if (brightnessValue > 100)
                 {
                     brightnessValue = 100;
@@ -277,8 +277,8 @@ namespace Configurator.Features
                     brightnessValue = 0;
                     isOn = false;
                 }
-                _activeSystemLighting.IsOn = isOn;
-                _activeSystemLighting.Brightness = (uint)brightnessValue;
+                activeSystemLighting.IsOn = isOn;
+                activeSystemLighting.Brightness = (uint)brightnessValue;
             }
             else
             {
@@ -287,7 +287,7 @@ namespace Configurator.Features
                 switch (SystemInformation.PowerStatus.PowerLineStatus)
                 {
                     case System.Windows.Forms.PowerLineStatus.Offline:
-                        brightnessValue = (int)_activeSystemLighting.OnBatteryBrightness.Brightness + delta;
+                        brightnessValue = (int)activeSystemLighting.OnBatteryBrightness.Brightness + delta;
                         if (brightnessValue > 100)
                         {
                             brightnessValue = 100;
@@ -297,11 +297,11 @@ namespace Configurator.Features
                             brightnessValue = 0;
                             isOn = false;
                         }
-                        _activeSystemLighting.OnBatteryBrightness.IsOn = isOn;
-                        _activeSystemLighting.OnBatteryBrightness.Brightness = (uint)brightnessValue;
+                        activeSystemLighting.OnBatteryBrightness.IsOn = isOn;
+                        activeSystemLighting.OnBatteryBrightness.Brightness = (uint)brightnessValue;
                         break;
                     case System.Windows.Forms.PowerLineStatus.Online:
-                        brightnessValue = (int)_activeSystemLighting.PluggedInBrightness.Brightness + delta;
+                        brightnessValue = (int)activeSystemLighting.PluggedInBrightness.Brightness + delta;
                         if (brightnessValue > 100)
                         {
                             brightnessValue = 100;
@@ -311,17 +311,17 @@ namespace Configurator.Features
                             brightnessValue = 0;
                             isOn = false;
                         }
-                        _activeSystemLighting.PluggedInBrightness.IsOn = isOn;
-                        _activeSystemLighting.PluggedInBrightness.Brightness = (uint)brightnessValue;
+                        activeSystemLighting.PluggedInBrightness.IsOn = isOn;
+                        activeSystemLighting.PluggedInBrightness.Brightness = (uint)brightnessValue;
                         break;
                 }
             }
-            if (!DataSet(_activeSystemLighting))
+            if (!DataSet(activeSystemLighting))
             {
                 _logger.Error($"_brightnessCallback_BrightnessChangeEvent: Failed to set active system lighting.");
             }
             // The device write runs even if storing failed, and its result is ignored.
-            DeviceSet(_activeSystemLighting);
+            DeviceSet(activeSystemLighting);
 
             callBack.BrightnessChangeSR(handle, (uint)brightnessValue);
         }
