@@ -62,24 +62,23 @@ namespace Configurator.Features
                 _logger.Error($"SystemLedPowerSettings item is null.");
                 return false;
             }
-            bool retValue = false;
             // The stored result is overwritten below whenever the lighting state can be read. The
             // return value then reports only the device write, not the storage.
-            retValue = DataSet(item);
+            bool retValue = DataSet(item);
 
             if (_systemLightingFeature != null)
             {
-                SystemLighting sl = new SystemLighting();
-                sl.Device = item.Device;
+                SystemLighting lighting = new SystemLighting();
+                lighting.Device = item.Device;
                 // The current lighting state is read first so that the device write sends a
                 // complete SystemLighting object for this device. If the read fails, nothing is
                 // sent and the storage result is returned.
-                if (_systemLightingFeature.Get(ref sl))
+                if (_systemLightingFeature.Get(ref lighting))
                 {
                     // The power settings go to the device resolver before the lighting write, so
                     // that the write uses the new thresholds. The result of this call is ignored.
                     _systemLightingFeature.SetSystemLedPowerSettings(item);
-                    retValue = _systemLightingFeature.DeviceSetExt(sl);
+                    retValue = _systemLightingFeature.DeviceSetExt(lighting);
                 }
             }
             else
@@ -93,26 +92,26 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
             // The setting is changed only when a stored record exists. If the read fails, nothing
             // is stored, but the lighting update below still runs.
-            if (DataGet(ref sl))
+            if (DataGet(ref settings))
             {
-                sl.TurnOffOnBatteryLevel.Percentage = level;
-                retValue = DataSet(sl);
+                settings.TurnOffOnBatteryLevel.Percentage = level;
+                retValue = DataSet(settings);
             }
 
             if (_systemLightingFeature != null)
             {
-                SystemLighting sl2 = new SystemLighting();
-                sl2.Device = device;
-                if (_systemLightingFeature.Get(ref sl2))
+                SystemLighting lighting = new SystemLighting();
+                lighting.Device = device;
+                if (_systemLightingFeature.Get(ref lighting))
                 {
                     // The battery threshold is also kept on SystemLighting. Its Set stores that
                     // copy and writes it to the device.
-                    sl2.TurnOffOnBatteryLevel.Percentage = level;
-                    retValue = _systemLightingFeature.Set(sl2);
+                    lighting.TurnOffOnBatteryLevel.Percentage = level;
+                    retValue = _systemLightingFeature.Set(lighting);
                 }
             }
             else
@@ -126,14 +125,14 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
             // Only the stored record changes here. Nothing is sent to the device until Set or
             // another hardware path runs.
-            if (DataGet(ref sl))
+            if (DataGet(ref settings))
             {
-                sl.PluggedInLedPowerSettings = item;
-                retValue = DataSet(sl);
+                settings.PluggedInLedPowerSettings = item;
+                retValue = DataSet(settings);
             }
             return retValue;
         }
@@ -142,12 +141,12 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
-            if (DataGet(ref sl))
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
+            if (DataGet(ref settings))
             {
-                sl.OnBatteryLedPowerSettings = item;
-                retValue = DataSet(sl);
+                settings.OnBatteryLedPowerSettings = item;
+                retValue = DataSet(settings);
             }
             return retValue;
         }
@@ -156,12 +155,12 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
-            if (DataGet(ref sl))
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
+            if (DataGet(ref settings))
             {
-                sl.LinkStateLedPowerSettings = item;
-                retValue = DataSet(sl);
+                settings.LinkStateLedPowerSettings = item;
+                retValue = DataSet(settings);
             }
             return retValue;
         }
@@ -170,23 +169,23 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
-            if (DataGet(ref sl))
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
+            if (DataGet(ref settings))
             {
-                sl.TurnOffOnBatteryLevel.State = state;
-                retValue = DataSet(sl);
+                settings.TurnOffOnBatteryLevel.State = state;
+                retValue = DataSet(settings);
             }
 
             if (_systemLightingFeature != null)
             {
-                SystemLighting sl2 = new SystemLighting();
-                sl2.Device = device;
-                if (_systemLightingFeature.Get(ref sl2))
+                SystemLighting lighting = new SystemLighting();
+                lighting.Device = device;
+                if (_systemLightingFeature.Get(ref lighting))
                 {
-                    sl2.TurnOffOnBatteryLevel.State = state;
+                    lighting.TurnOffOnBatteryLevel.State = state;
 
-                    retValue = _systemLightingFeature.Set(sl2);
+                    retValue = _systemLightingFeature.Set(lighting);
                 }
             }
             else
@@ -209,29 +208,29 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
-            bool isStored = DataGet(ref sl);
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
+            bool isStored = DataGet(ref settings);
             if (isStored)
             {
                 switch (mode)
                 {
-                    case SystemLedPowerSettingsModeEnum.OnBattery: sl.TurnOffOnBatteryLevel.Percentage = level; break;
-                    case SystemLedPowerSettingsModeEnum.PluggedIn: sl.TurnOffPluggedInLevel.Percentage = level; break;
-                    case SystemLedPowerSettingsModeEnum.Linked: sl.TurnOffLinkStateLevel.Percentage = level; break;
+                    case SystemLedPowerSettingsModeEnum.OnBattery: settings.TurnOffOnBatteryLevel.Percentage = level; break;
+                    case SystemLedPowerSettingsModeEnum.PluggedIn: settings.TurnOffPluggedInLevel.Percentage = level; break;
+                    case SystemLedPowerSettingsModeEnum.Linked: settings.TurnOffLinkStateLevel.Percentage = level; break;
                 }
-                retValue = DataSet(sl);
+                retValue = DataSet(settings);
             }
 
             if (_systemLightingFeature != null)
             {
-                SystemLighting sl2 = new SystemLighting();
-                sl2.Device = device;
-                // Without a stored record sl holds only the Device field, so nothing is pushed.
-                if (isStored && _systemLightingFeature.Get(ref sl2))
+                SystemLighting lighting = new SystemLighting();
+                lighting.Device = device;
+                // Without a stored record settings holds only the Device field, so nothing is pushed.
+                if (isStored && _systemLightingFeature.Get(ref lighting))
                 {
-                    _systemLightingFeature.SetSystemLedPowerSettings(sl);
-                    retValue = _systemLightingFeature.DeviceSetExt(sl2);
+                    _systemLightingFeature.SetSystemLedPowerSettings(settings);
+                    retValue = _systemLightingFeature.DeviceSetExt(lighting);
                 }
             }
             else
@@ -249,28 +248,28 @@ namespace Configurator.Features
         {
             bool retValue = false;
 
-            SystemLedPowerSettings sl = new SystemLedPowerSettings();
-            sl.Device = device;
-            bool isStored = DataGet(ref sl);
+            SystemLedPowerSettings settings = new SystemLedPowerSettings();
+            settings.Device = device;
+            bool isStored = DataGet(ref settings);
             if (isStored)
             {
                 switch (mode)
                 {
-                    case SystemLedPowerSettingsModeEnum.OnBattery: sl.TurnOffOnBatteryLevel.State = state; break;
-                    case SystemLedPowerSettingsModeEnum.PluggedIn: sl.TurnOffPluggedInLevel.State = state; break;
-                    case SystemLedPowerSettingsModeEnum.Linked: sl.TurnOffLinkStateLevel.State = state; break;
+                    case SystemLedPowerSettingsModeEnum.OnBattery: settings.TurnOffOnBatteryLevel.State = state; break;
+                    case SystemLedPowerSettingsModeEnum.PluggedIn: settings.TurnOffPluggedInLevel.State = state; break;
+                    case SystemLedPowerSettingsModeEnum.Linked: settings.TurnOffLinkStateLevel.State = state; break;
                 }
-                retValue = DataSet(sl);
+                retValue = DataSet(settings);
             }
 
             if (_systemLightingFeature != null)
             {
-                SystemLighting sl2 = new SystemLighting();
-                sl2.Device = device;
-                if (isStored && _systemLightingFeature.Get(ref sl2))
+                SystemLighting lighting = new SystemLighting();
+                lighting.Device = device;
+                if (isStored && _systemLightingFeature.Get(ref lighting))
                 {
-                    _systemLightingFeature.SetSystemLedPowerSettings(sl);
-                    retValue = _systemLightingFeature.DeviceSetExt(sl2);
+                    _systemLightingFeature.SetSystemLedPowerSettings(settings);
+                    retValue = _systemLightingFeature.DeviceSetExt(lighting);
                 }
             }
             else
