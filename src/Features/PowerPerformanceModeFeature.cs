@@ -28,11 +28,11 @@ namespace Configurator.Features
         /// </summary>
         public PowerPerformanceModeFeature(IDeviceInstance device, ITextLogger logger,
             IEnumerable<IDataFeatureResolver<PowerPerformanceMode>> dataResolvers
-            , ISFPowerPerformanceModeResolver sfPowerPerformanceResolvers
+            , ISFPowerPerformanceModeResolver sfPowerPerformanceResolver
             , IFeatureManager featureManager)
             : base(PowerPerformanceMode._id, PowerPerformanceMode._name, device, logger, dataResolvers)
         {
-            _sfPowerPerformanceResolver = sfPowerPerformanceResolvers;
+            _sfPowerPerformanceResolver = sfPowerPerformanceResolver;
             _featureManager = featureManager;
         }
 
@@ -322,7 +322,7 @@ namespace Configurator.Features
 
                 itemInDB.OnBatteryPerformanceMode = item;
                 // update to db
-                result = result || DataSet(itemInDB);
+                result = DataSet(itemInDB);
                 //update to device
                 if (SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Offline &&
                     _performanceModeFeature != null)
@@ -351,7 +351,7 @@ namespace Configurator.Features
 
                 itemInDB.PluggedInPerformanceMode = item;
                 // update to db
-                result = result || DataSet(itemInDB);
+                result = DataSet(itemInDB);
                 //update to device
                 if (SystemInformation.PowerStatus.PowerLineStatus != PowerLineStatus.Offline &&
                     _performanceModeFeature != null)
@@ -382,7 +382,7 @@ namespace Configurator.Features
                     _adapterPowerFeature.m_isLowWattage == 0)
                 {
                     itemInDB.PluggedInPerformanceMode = item;
-                    result = result || DataSet(itemInDB);
+                    result = DataSet(itemInDB);
                 }
 
                 //update to device
@@ -486,32 +486,32 @@ namespace Configurator.Features
                 _logger.Error("_performanceModeFeature is null.");
                 return;
             }
-            var itemInDBPPPM = new PowerPerformanceMode { Device = device, Profile = profile };
+            var itemInDB = new PowerPerformanceMode { Device = device, Profile = profile };
             // A failed read is ignored, and the defaults of the new instance are carried on.
-            DataGet(ref itemInDBPPPM);
+            DataGet(ref itemInDB);
             //Overwrite value with what is from the firmware
-            var FirmwarePM = new PerformanceMode { Device = device, Profile = profile };
-            _performanceModeFeature.GetManualFanSpeedRange(ref FirmwarePM);
+            var firmwarePerformanceMode = new PerformanceMode { Device = device, Profile = profile };
+            _performanceModeFeature.GetManualFanSpeedRange(ref firmwarePerformanceMode);
             // The same firmware ranges are applied to both the mains and the battery settings. The
             // record is saved after each of them, so it can be written twice.
-            bool needReupdateDB = ValidateFanSpeedSettingFromFW(device, FirmwarePM, itemInDBPPPM.PluggedInPerformanceMode, isNewProfile, profile);
-            itemInDBPPPM.PluggedInPerformanceMode.Device = itemInDBPPPM.Device;
-            itemInDBPPPM.PluggedInPerformanceMode.Profile = itemInDBPPPM.Profile;
-            if (needReupdateDB && !DataSet(itemInDBPPPM))
+            bool pluggedInChanged = ValidateFanSpeedSettingFromFW(device, firmwarePerformanceMode, itemInDB.PluggedInPerformanceMode, isNewProfile, profile);
+            itemInDB.PluggedInPerformanceMode.Device = itemInDB.Device;
+            itemInDB.PluggedInPerformanceMode.Profile = itemInDB.Profile;
+            if (pluggedInChanged && !DataSet(itemInDB))
             {
                 _logger.Error("Failed to save active performance mode.");
             }
-            bool needReupdateDBPPPM = ValidateFanSpeedSettingFromFW(device, FirmwarePM, itemInDBPPPM.OnBatteryPerformanceMode, isNewProfile, profile);
-            itemInDBPPPM.OnBatteryPerformanceMode.Device = itemInDBPPPM.Device;
-            itemInDBPPPM.OnBatteryPerformanceMode.Profile = itemInDBPPPM.Profile;
-            if (needReupdateDBPPPM && !DataSet(itemInDBPPPM))
+            bool onBatteryChanged = ValidateFanSpeedSettingFromFW(device, firmwarePerformanceMode, itemInDB.OnBatteryPerformanceMode, isNewProfile, profile);
+            itemInDB.OnBatteryPerformanceMode.Device = itemInDB.Device;
+            itemInDB.OnBatteryPerformanceMode.Profile = itemInDB.Profile;
+            if (onBatteryChanged && !DataSet(itemInDB))
             {
                 _logger.Error("Failed to save active performance mode.");
             }
 
             if (systemPowerStatus == PowerStatusEnum.Power)
             {
-                if (!_performanceModeFeature.DeviceSetExt(itemInDBPPPM.PluggedInPerformanceMode))
+                if (!_performanceModeFeature.DeviceSetExt(itemInDB.PluggedInPerformanceMode))
                 {
                     _logger.Error("Failed to set active performance mode.");
                     return;
@@ -521,17 +521,17 @@ namespace Configurator.Features
             {
                 // As in DeviceSet, battery Balanced and Ultrabook are sent with Auto set to 1.
                 // These changes are not saved.
-                if (itemInDBPPPM.OnBatteryPerformanceMode.Mode == PerformanceModeType.Balanced)
+                if (itemInDB.OnBatteryPerformanceMode.Mode == PerformanceModeType.Balanced)
                 {
-                    itemInDBPPPM.OnBatteryPerformanceMode.BalancedSetting.Auto = 1;
+                    itemInDB.OnBatteryPerformanceMode.BalancedSetting.Auto = 1;
                 }
 
-                if (itemInDBPPPM.OnBatteryPerformanceMode.Mode == PerformanceModeType.Ultrabook)
+                if (itemInDB.OnBatteryPerformanceMode.Mode == PerformanceModeType.Ultrabook)
                 {
-                    itemInDBPPPM.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
+                    itemInDB.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
                 }
 
-                if (!_performanceModeFeature.DeviceSetExt(itemInDBPPPM.OnBatteryPerformanceMode))
+                if (!_performanceModeFeature.DeviceSetExt(itemInDB.OnBatteryPerformanceMode))
                 {
                     _logger.Error("Profile to device: Failed to set performance low power mode auto to device.");
                 }
@@ -549,27 +549,27 @@ namespace Configurator.Features
                 _logger.Error("_performanceModeFeature is null.");
                 return;
             }
-            var itemInDBPPPM = new PowerPerformanceMode { Device = device, Profile = profile };
-            DataGet(ref itemInDBPPPM);
+            var itemInDB = new PowerPerformanceMode { Device = device, Profile = profile };
+            DataGet(ref itemInDB);
 
-            var FirmwarePM = new PerformanceMode { Device = device, Profile = profile };
-            _performanceModeFeature.GetManualFanSpeedRange(ref FirmwarePM);
+            var firmwarePerformanceMode = new PerformanceMode { Device = device, Profile = profile };
+            _performanceModeFeature.GetManualFanSpeedRange(ref firmwarePerformanceMode);
 
-            _logger.Info(string.Format("ProcessPerformanceMode: Profile Get (Auto): {0}, Firmware Get (Auto): {1}", itemInDBPPPM.PluggedInPerformanceMode.BalancedSetting.Auto, FirmwarePM.BalancedSetting.Auto));
+            _logger.Info(string.Format("ProcessPerformanceMode: Profile Get (Auto): {0}, Firmware Get (Auto): {1}", itemInDB.PluggedInPerformanceMode.BalancedSetting.Auto, firmwarePerformanceMode.BalancedSetting.Auto));
 
             //Overwrite value with what is from the firmware
-            bool needReupdateDB = ValidateFanSpeedSettingFromFW(device, FirmwarePM, itemInDBPPPM.PluggedInPerformanceMode, isNewProfile, profile);
-            itemInDBPPPM.PluggedInPerformanceMode.Device = itemInDBPPPM.Device;
-            itemInDBPPPM.PluggedInPerformanceMode.Profile = itemInDBPPPM.Profile;
-            if (needReupdateDB && !DataSet(itemInDBPPPM))
+            bool pluggedInChanged = ValidateFanSpeedSettingFromFW(device, firmwarePerformanceMode, itemInDB.PluggedInPerformanceMode, isNewProfile, profile);
+            itemInDB.PluggedInPerformanceMode.Device = itemInDB.Device;
+            itemInDB.PluggedInPerformanceMode.Profile = itemInDB.Profile;
+            if (pluggedInChanged && !DataSet(itemInDB))
             {
                 _logger.Error("Failed to save active performance mode.");
             }
 
-            bool needReupdateDBPPPM = ValidateFanSpeedSettingFromFW(device, FirmwarePM, itemInDBPPPM.OnBatteryPerformanceMode, isNewProfile, profile);
-            itemInDBPPPM.OnBatteryPerformanceMode.Device = itemInDBPPPM.Device;
-            itemInDBPPPM.OnBatteryPerformanceMode.Profile = itemInDBPPPM.Profile;
-            if (needReupdateDBPPPM && !DataSet(itemInDBPPPM))
+            bool onBatteryChanged = ValidateFanSpeedSettingFromFW(device, firmwarePerformanceMode, itemInDB.OnBatteryPerformanceMode, isNewProfile, profile);
+            itemInDB.OnBatteryPerformanceMode.Device = itemInDB.Device;
+            itemInDB.OnBatteryPerformanceMode.Profile = itemInDB.Profile;
+            if (onBatteryChanged && !DataSet(itemInDB))
             {
                 _logger.Error("Failed to save active performance mode.");
             }
@@ -586,7 +586,7 @@ namespace Configurator.Features
                         Device = device,
                         Mode = PerformanceModeType.Balanced
                     };
-                    perf.BalancedSetting = itemInDBPPPM.PluggedInPerformanceMode.BalancedSetting;
+                    perf.BalancedSetting = itemInDB.PluggedInPerformanceMode.BalancedSetting;
                     
                     if (!_performanceModeFeature.DeviceSetExt(perf))
                     {
@@ -596,24 +596,24 @@ namespace Configurator.Features
                 }
                 else
                 {
-                    if (!_performanceModeFeature.DeviceSetExt(itemInDBPPPM.PluggedInPerformanceMode))
+                    if (!_performanceModeFeature.DeviceSetExt(itemInDB.PluggedInPerformanceMode))
                     {
                         _logger.Error("Failed to set active performance mode.");
                     }
 
                     //set wattage in system feature when applied performance mode is Custom
-                    if (itemInDBPPPM.PluggedInPerformanceMode.Mode == PerformanceModeType.Custom
+                    if (itemInDB.PluggedInPerformanceMode.Mode == PerformanceModeType.Custom
                         && _featureManager.HasFeature(device, Contract.System.WattageLib.Wattage._id))
                     {
-                        var wattageFeature = new Contract.System.WattageLib.Wattage
+                        var wattage = new Contract.System.WattageLib.Wattage
                         {
                             Device = device,
                             Profile = profile
                         };
 
                         if (_wattageFeature == null ||
-                            !_wattageFeature.Get(ref wattageFeature) ||
-                            !_wattageFeature.DeviceSetMw(wattageFeature))
+                            !_wattageFeature.Get(ref wattage) ||
+                            !_wattageFeature.DeviceSetMw(wattage))
                         {
                             _logger.Error("Failed to set active wattage.");
                             return;
@@ -623,17 +623,17 @@ namespace Configurator.Features
             }
             else
             {
-                if (itemInDBPPPM.OnBatteryPerformanceMode.Mode == PerformanceModeType.Balanced)
+                if (itemInDB.OnBatteryPerformanceMode.Mode == PerformanceModeType.Balanced)
                 {
-                    itemInDBPPPM.OnBatteryPerformanceMode.BalancedSetting.Auto = 1;
+                    itemInDB.OnBatteryPerformanceMode.BalancedSetting.Auto = 1;
                 }
 
-                if (itemInDBPPPM.OnBatteryPerformanceMode.Mode == PerformanceModeType.Ultrabook)
+                if (itemInDB.OnBatteryPerformanceMode.Mode == PerformanceModeType.Ultrabook)
                 {
-                    itemInDBPPPM.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
+                    itemInDB.OnBatteryPerformanceMode.UltrabookSetting.Auto = 1;
                 }
 
-                if (!_performanceModeFeature.DeviceSetExt(itemInDBPPPM.OnBatteryPerformanceMode))
+                if (!_performanceModeFeature.DeviceSetExt(itemInDB.OnBatteryPerformanceMode))
                 {
                     _logger.Error("Profile to device: Failed to set performance low power mode auto to device.");
                 }
