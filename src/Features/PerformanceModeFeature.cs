@@ -374,7 +374,7 @@ namespace Configurator.Features
                     else
                     {
                         isGetSuccess = _rzCtlMW.GetParamValue(RzCtlMW.eParam.eParam_DeviceConfig_ManualFanMode, ref prevManualFanModeValue);
-                        _logger.Error(string.Format("D17 - result {0}", isGetSuccess));
+                        _logger.Error(string.Format("Read manual fan mode - result {0}", isGetSuccess));
                         if (isGetSuccess)
                         {
                             _logger.Error(string.Format("Current is manual mode - {0} - {1}", prevManualFanModeValue.fanMode, prevManualFanModeValue.fanSpeed));
@@ -492,12 +492,11 @@ namespace Configurator.Features
             var performanceModeActive = new PerformanceMode { Device = device, Profile = profile };
             var performanceModeActiveFanRange = new PerformanceMode { Device = device, Profile = profile };
 
-            bool doesDataGetManualFanSpeedRangeMatch = false;
             if (Get(ref performanceModeActive))
             {
                 // If Get fails, the range object keeps its initial values and the comparison below
                 // runs against those.
-                doesDataGetManualFanSpeedRangeMatch = GetManualFanSpeedRange(ref performanceModeActiveFanRange);
+                GetManualFanSpeedRange(ref performanceModeActiveFanRange);
             }
             bool isSaveToData = false;
             // Any difference in default, min or max for any mode overwrites all of them and marks
