@@ -5,7 +5,6 @@ using SystemFeaturesLib.Callback;
 using SystemFeaturesLib.Common;
 using Common.Internal;
 using Contract.System.PerformanceModeLib;
-using Configurator.Features;
 
 namespace Configurator.Features
 {
@@ -20,18 +19,18 @@ namespace Configurator.Features
 
         private PerformanceMode _perfModeCache;
 
-        public SFPerformanceFeature(IDeviceInstance device, ITextLogger logger, IEnumerable<ISFPerformanceResolver> sfPerformanceResolver, PerformanceModeFeature performanceModeFeature)
+        public SFPerformanceFeature(IDeviceInstance device, ITextLogger logger, IEnumerable<ISFPerformanceResolver> sfPerformanceResolvers, PerformanceModeFeature performanceModeFeature)
             : base(logger)
         {
             // Prefers the resolver made for this product ID and falls back to the one with Id 0.
             // If neither exists the resolver is null, and the methods below log an error and bail
             // out.
-            var satSelectedResolver = sfPerformanceResolver.FirstOrDefault(resolver => resolver.Id == device.Product_ID);
-            if (satSelectedResolver == null)
+            var selectedResolver = sfPerformanceResolvers.FirstOrDefault(resolver => resolver.Id == device.Product_ID);
+            if (selectedResolver == null)
             {
-                satSelectedResolver = sfPerformanceResolver.FirstOrDefault(resolver => resolver.Id == 0);
+                selectedResolver = sfPerformanceResolvers.FirstOrDefault(resolver => resolver.Id == 0);
             }
-            _sfPerformanceResolver = satSelectedResolver;
+            _sfPerformanceResolver = selectedResolver;
             _performanceModeFeature = performanceModeFeature;
         }
 
