@@ -114,7 +114,7 @@ namespace Configurator.Features
                 percentage = _sfPowerResolver.GetBatteryPercentageValue();
                 return true;
             }
-            _logger.Error(string.Format($"_sfPowerResolver is null"));
+            _logger.Error("_sfPowerResolver is null");
             return false;
         }
 
@@ -178,16 +178,16 @@ namespace Configurator.Features
                 {
                     // The lighting is re-read and written through Set rather than DeviceSetExt, so
                     // the stored profile is reapplied with the new low-battery flag in effect.
-                    SystemLighting item1 = new SystemLighting() { Device = device };
+                    SystemLighting lighting = new SystemLighting() { Device = device };
 
-                    if (_systemLightingFeature.Get(ref item1))
+                    if (_systemLightingFeature.Get(ref lighting))
                     {
-                        _systemLightingFeature.Set(item1);
+                        _systemLightingFeature.Set(lighting);
                     }
                 }
                 else
                 {
-                    _logger.Error(string.Format($"_systemLightingResolver is null"));
+                    _logger.Error("_systemLightingResolver is null");
                 }
             }
 
@@ -206,7 +206,7 @@ namespace Configurator.Features
             // treated as a duplicate.
             if (_performanceModeFeature == null)
             {
-                _logger.Error(string.Format($"_performanceModeFeature is null"));
+                _logger.Error("_performanceModeFeature is null");
                 return;
             }
 
@@ -217,7 +217,7 @@ namespace Configurator.Features
             // ignored as well.
             if (_powerLineStatus == pwstatus)
             {
-                _logger.Error(string.Format($"PowerStatusUpdateEvent: Ignore power event"));
+                _logger.Error("PowerStatusUpdateEvent: Ignore power event");
                 _powerLineStatus = pwstatus;
                 return;
             }
@@ -254,7 +254,7 @@ namespace Configurator.Features
                             }
                             else
                             {
-                                _logger.Error(string.Format($"_adapterPowerFeature is null"));
+                                _logger.Error("_adapterPowerFeature is null");
                             }
                         }
 
@@ -346,19 +346,19 @@ namespace Configurator.Features
                                             // mode alone does not carry the CPU/GPU wattage.
                                             if (item.PluggedInPerformanceMode.Mode == PerformanceModeType.Custom && _featureManager.HasFeature(device, Contract.System.WattageLib.Wattage._id))
                                             {
-                                                Wattage item1 = new Wattage()
+                                                Wattage wattage = new Wattage()
                                                 {
                                                     Device = device
                                                 };
-                                                if (_wattageFeature == null || !_wattageFeature.Get(ref item1))
+                                                if (_wattageFeature == null || !_wattageFeature.Get(ref wattage))
                                                 {
-                                                    _logger.Error(string.Format("Failed to set active wattage."));
+                                                    _logger.Error("Failed to set active wattage.");
                                                 }
                                                 else
                                                 {
-                                                    if (!_wattageFeature.DeviceSetMw(item1))
+                                                    if (!_wattageFeature.DeviceSetMw(wattage))
                                                     {
-                                                        _logger.Error(string.Format("Failed to set active wattage."));
+                                                        _logger.Error("Failed to set active wattage.");
                                                     }
                                                 }
                                             }
@@ -513,7 +513,7 @@ namespace Configurator.Features
         {
             if (_performanceModeFeature == null)
             {
-                _logger.Error(string.Format($"_performanceModeFeature is null"));
+                _logger.Error("_performanceModeFeature is null");
                 return;
             }
 
@@ -523,7 +523,7 @@ namespace Configurator.Features
             // other.
             if (_powerLineStatus == pwstatus)
             {
-                _logger.Error(string.Format($"PowerStatusUpdateEvent: Ignore power event"));
+                _logger.Error("PowerStatusUpdateEvent: Ignore power event");
                 _powerLineStatus = pwstatus;
                 return;
             }
@@ -551,7 +551,7 @@ namespace Configurator.Features
                             }
                             else
                             {
-                                _logger.Error(string.Format($"_adapterPowerFeature is null"));
+                                _logger.Error("_adapterPowerFeature is null");
                             }
                         }
 
@@ -660,15 +660,14 @@ namespace Configurator.Features
             // it is taken.
             if (_performanceModeFeature == null)
             {
-                _logger.Error(string.Format($"_performanceModeFeature is null"));
+                _logger.Error("_performanceModeFeature is null");
                 return;
             }
 
-            PowerLineStatus powerStatus = pwstatus;
             // Firmware reports are not deduplicated. The status passed in is recorded as the last
             // seen one, so a later system event reporting the same source is ignored by
             // UpdatePowerStatus.
-            _powerLineStatus = powerStatus;
+            _powerLineStatus = pwstatus;
 
             foreach (Device device in Devices)
             {
@@ -677,7 +676,7 @@ namespace Configurator.Features
                     SystemFeaturesLib.Common.PowerStatusEnum powerStatusVal = SystemFeaturesLib.Common.PowerStatusEnum.INVALID;
 
                     // Anything other than Offline, including Unknown, is treated as ONLINE.
-                    if (powerStatus == PowerLineStatus.Offline)
+                    if (pwstatus == PowerLineStatus.Offline)
                     {
                         powerStatusVal = SystemFeaturesLib.Common.PowerStatusEnum.OFFLINE;
                     }
@@ -756,19 +755,19 @@ namespace Configurator.Features
                                         }
                                         if (item.PluggedInPerformanceMode.Mode == PerformanceModeType.Custom && _featureManager.HasFeature(device, Contract.System.WattageLib.Wattage._id))
                                         {
-                                            Wattage item1 = new Wattage()
+                                            Wattage wattage = new Wattage()
                                             {
                                                 Device = device
                                             };
-                                            if (_wattageFeature == null || !_wattageFeature.Get(ref item1))
+                                            if (_wattageFeature == null || !_wattageFeature.Get(ref wattage))
                                             {
-                                                _logger.Error(string.Format("Failed to set active wattage."));
+                                                _logger.Error("Failed to set active wattage.");
                                             }
                                             else
                                             {
-                                                if (!_wattageFeature.DeviceSetMw(item1))
+                                                if (!_wattageFeature.DeviceSetMw(wattage))
                                                 {
-                                                    _logger.Error(string.Format("Failed to set active wattage."));
+                                                    _logger.Error("Failed to set active wattage.");
                                                 }
                                             }
                                         }
@@ -964,7 +963,7 @@ namespace Configurator.Features
                         }
                         else
                         {
-                            _logger.Error(string.Format($"_systemLightingFeature or _systemLedPowerSettingsFeature is null"));
+                            _logger.Error("_systemLightingFeature or _systemLedPowerSettingsFeature is null");
                         }
                     }
                 }
@@ -1000,7 +999,7 @@ namespace Configurator.Features
                 }
                 return isEnabled;
             }
-            _logger.Error(string.Format($"_systemLedPowerSettingsFeature is null"));
+            _logger.Error("_systemLedPowerSettingsFeature is null");
             return false;
         }
 
@@ -1014,12 +1013,12 @@ namespace Configurator.Features
             {
                 if (!_sfPowerResolver.SetPowerStatusChanged(powerStatus))
                 {
-                    _logger.Error(string.Format($"Failed to set power status to _sfPowerResolver"));
+                    _logger.Error("Failed to set power status to _sfPowerResolver");
                     return false;
                 }
                 return true;
             }
-            _logger.Error(string.Format($"_sfPowerResolver is null"));
+            _logger.Error("_sfPowerResolver is null");
             return false;
         }
 
@@ -1033,12 +1032,12 @@ namespace Configurator.Features
             {
                 if (!_sfPowerResolver.SetBatteryPercentageValue(percentage))
                 {
-                    _logger.Error(string.Format($"Failed to set battery percentage to _sfPowerResolver"));
+                    _logger.Error("Failed to set battery percentage to _sfPowerResolver");
                     return false;
                 }
                 return true;
             }
-            _logger.Error(string.Format($"_sfPowerResolver is null"));
+            _logger.Error("_sfPowerResolver is null");
             return false;
         }
     }
