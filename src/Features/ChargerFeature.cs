@@ -60,7 +60,7 @@ namespace Configurator.Features
             }
             item.CurrentWattage = _adapterPowerFeature.m_currentWattage;
             item.RecommendedWattage = _adapterPowerFeature.m_recommendedWattage;
-            item.isLowWattage = ((_adapterPowerFeature.m_isLowWattage == 0) ? false : true);
+            item.isLowWattage = _adapterPowerFeature.m_isLowWattage != 0;
             return true;
         }
 
@@ -91,7 +91,7 @@ namespace Configurator.Features
             }
             else
             {
-                item.isLowWattage = (((mcAdapterLevel)buflevel).isLowPower == 0) ? false : true;
+                item.isLowWattage = ((mcAdapterLevel)buflevel).isLowPower != 0;
                 item.CurrentWattage = ((mcAdapterLevel)buflevel).currentWattage;
                 item.RecommendedWattage = ((mcAdapterLevel)buflevel).recommendedWattage;
             }

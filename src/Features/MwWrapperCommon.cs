@@ -55,7 +55,7 @@ namespace Configurator.Features
 
             // Disposes only when product ID and handle match the wrapper's device; other devices
             // leave it in place.
-            if ((long)device.Product_ID == _rzCtlMW.PID && device.Handle == (long)_rzCtlMW.Handle)
+            if (device.Product_ID == _rzCtlMW.PID && device.Handle == (long)_rzCtlMW.Handle)
             {
                 _logger.Info(string.Format("Disposing of the MW Wrapper instance for: {0}", device));
                 _rzCtlMW.Dispose();

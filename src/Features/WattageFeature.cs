@@ -28,14 +28,12 @@ namespace Configurator.Features
 
         protected override Wattage GetNewInstanceWithProfile(Profile profile)
         {
-            Wattage wattageInstance = new Wattage() { Profile = profile };
-            return wattageInstance;
+            return new Wattage() { Profile = profile };
         }
 
         protected override Wattage GetNewInstanceWithDeviceAndProfile(Device device, Profile profile)
         {
-            Wattage wattageInstance = new Wattage() { Device = device, Profile = profile };
-            return wattageInstance;
+            return new Wattage() { Device = device, Profile = profile };
         }
 
         public override bool Add(ref Wattage item)
@@ -236,7 +234,7 @@ namespace Configurator.Features
         {
             if (_rzCtlMW == null)
             {
-                _logger.Error(string.Format("Device Managed wrapper is null."));
+                _logger.Error("Device Managed wrapper is null.");
                 return false;
             }
 
