@@ -218,8 +218,8 @@ namespace Configurator.Features
         /// </summary>
         public Tuple<bool, PowerStatusEnum> ProfileToDeviceSysLight(Device device, Profile profile, SystemLedPowerSettings sysLed)
         {
-            // -1 is a sentinel for "not determined". The branch below always replaces it.
-            PowerStatusEnum powerStatus = (PowerStatusEnum)(-1);
+            // INVALID is a sentinel for "not determined". The branch below always replaces it.
+            PowerStatusEnum powerStatus = PowerStatusEnum.INVALID;
             SystemLighting activeSystemLighting = new SystemLighting() { Device = device, Profile = profile };
             if (sysLed != null && !SetSystemLedPowerSettings(sysLed))
             {
@@ -231,7 +231,7 @@ namespace Configurator.Features
             else
                 powerStatus = PowerStatusEnum.AC;
 
-            if (powerStatus != (PowerStatusEnum)(-1) && !SetPowerStatusChanged(powerStatus))
+            if (powerStatus != PowerStatusEnum.INVALID && !SetPowerStatusChanged(powerStatus))
             {
                 _logger.Error($"SetActiveProfileToDevice: Failed to set Power Status mode to device resolver.");
                 return new Tuple<bool, PowerStatusEnum>(false, powerStatus);
