@@ -58,7 +58,7 @@ namespace Configurator.Features {
         public bool GetWithXmlParam(ref DeviceFeature item) {
             if (_callbackResolver != null) {
                 if (!_callbackResolver.GetWithXmlParam(ref item)) {
-                    _logger.Error(String.Format("Failed to get device _callbackResolver"));
+                    _logger.Error("Failed to get device _callbackResolver");
                     return false;
                 }
                 return true;
@@ -79,13 +79,13 @@ namespace Configurator.Features {
         /// character becomes '?'.
         /// </summary>
         public string GetXmlAsString<T>(T Data) where T : struct {
-            var aStream = new MemoryStream();
-            var x = new XmlSerializer(typeof(T));
-            x.Serialize(aStream, Data);
+            var stream = new MemoryStream();
+            var serializer = new XmlSerializer(typeof(T));
+            serializer.Serialize(stream, Data);
             // Resetting Position does not change the result, because ToArray copies the whole
             // buffer regardless of position.
-            aStream.Position = 0;
-            return Encoding.ASCII.GetString(aStream.ToArray());
+            stream.Position = 0;
+            return Encoding.ASCII.GetString(stream.ToArray());
         }
 
         /// <summary>

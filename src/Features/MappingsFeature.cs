@@ -111,8 +111,6 @@ namespace Configurator.Features {
         public void MappingsUpdated(Device device, ref Mappings mappings) {
             mappings.Device = device;
 
-            mappings.Device = device;
-
             if (!MappingsChanged(ref mappings) || mappings.MappingList.Count == 0) {
                 return;
             }
